@@ -1,0 +1,268 @@
+// Stand-in for BepInEx's configuration: a plain-text .cfg file of sections, commented entries and Key = value lines.
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Linq;
+using System.Text;
+using BepInEx.Logging;
+
+namespace BepInEx.Configuration
+{
+    public class ConfigFile
+    {
+        static readonly ManualLogSource Log = new ManualLogSource("BepInEx");
+
+        readonly BepInPlugin _owner;
+        readonly List<ConfigEntryBase> _entries = new List<ConfigEntryBase>();
+        // Lines from the file that no entry is bound to yet; kept so a save does not lose them.
+        readonly Dictionary<(string Section, string Key), string> _orphans = new Dictionary<(string, string), string>();
+        // Set while values come from the file, so they are not written straight back.
+        bool _loading;
+
+        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
+
+        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        {
+            ConfigFilePath = Path.GetFullPath(configPath);
+            _owner = ownerMetadata;
+            if (File.Exists(ConfigFilePath)) { Reload(); }
+            else if (saveOnInit) { Save(); }
+        }
+
+        public string ConfigFilePath { get; }
+        public bool SaveOnConfigSet { get; set; } = true;
+
+        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public event EventHandler ConfigReloaded;
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
+            => Bind(section, key, defaultValue, new ConfigDescription(description));
+
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        {
+            if (!TomlTypeConverter.CanConvert(typeof(T))) { throw new ArgumentException($"Type {typeof(T)} is not supported by the config system."); }
+            ConfigEntryBase existing = Find(section, key);
+            if (existing != null)
+            {
+                return existing as ConfigEntry<T>
+                    ?? throw new InvalidOperationException($"{section}.{key} is already bound as {existing.SettingType.Name}.");
+            }
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription ?? new ConfigDescription(""));
+            _entries.Add(entry);
+            if (_orphans.TryGetValue((section, key), out string text))
+            {
+                _orphans.Remove((section, key));
+                Load(entry, text);
+            }
+            if (SaveOnConfigSet) { Save(); }
+            return entry;
+        }
+
+        public void Reload()
+        {
+            var values = new List<KeyValuePair<(string, string), string>>();
+            string section = "";
+            foreach (string raw in File.ReadAllLines(ConfigFilePath))
+            {
+                string line = raw.Trim();
+                if (line.Length == 0 || line.StartsWith("#")) { continue; }
+                if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
+                int eq = line.IndexOf('=');
+                if (eq > 0) { values.Add(new KeyValuePair<(string, string), string>((section, line.Substring(0, eq).Trim()), line.Substring(eq + 1).Trim())); }
+            }
+            // Read fully before anything changes, so an unreadable file leaves every value as it was.
+            _orphans.Clear();
+            foreach (var item in values)
+            {
+                ConfigEntryBase entry = Find(item.Key.Item1, item.Key.Item2);
+                if (entry == null) { _orphans[item.Key] = item.Value; }
+                else { Load(entry, item.Value); }
+            }
+            ConfigReloaded?.Invoke(this, EventArgs.Empty);
+        }
+
+        public void Save()
+        {
+            var text = new StringBuilder();
+            if (_owner != null)
+            {
+                text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
+                text.AppendLine($"## Plugin GUID: {_owner.GUID}").AppendLine();
+            }
+            // Sections in the order first bound or read; orphans go under their own section.
+            var sections = _entries.Select(e => e.Definition.Section).Concat(_orphans.Keys.Select(k => k.Section)).Distinct();
+            foreach (string section in sections)
+            {
+                text.AppendLine($"[{section}]").AppendLine();
+                foreach (ConfigEntryBase entry in _entries.Where(e => e.Definition.Section == section))
+                {
+                    entry.WriteDescription(text);
+                    text.AppendLine($"{entry.Definition.Key} = {entry.GetSerializedValue()}").AppendLine();
+                }
+                foreach (var orphan in _orphans.Where(o => o.Key.Section == section))
+                {
+                    text.AppendLine($"{orphan.Key.Key} = {orphan.Value}").AppendLine();
+                }
+            }
+            Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
+            File.WriteAllText(ConfigFilePath, text.ToString());
+        }
+
+        internal void OnSettingChanged(ConfigEntryBase entry)
+        {
+            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
+            if (SaveOnConfigSet && !_loading) { Save(); }
+        }
+
+        ConfigEntryBase Find(string section, string key)
+            => _entries.Find(e => e.Definition.Section == section && e.Definition.Key == key);
+
+        void Load(ConfigEntryBase entry, string text)
+        {
+            _loading = true;
+            try { entry.BoxedValue = TomlTypeConverter.ConvertToValue(text, entry.SettingType); }
+            catch (Exception e) { Log.LogWarning($"Config value of {entry.Definition.Section}.{entry.Definition.Key} could not be read and is ignored: {e.Message}"); }
+            finally { _loading = false; }
+        }
+    }
+
+    public abstract class ConfigEntryBase
+    {
+        protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
+        {
+            if (description.AcceptableValues != null && !description.AcceptableValues.ValueType.IsAssignableFrom(settingType))
+            { throw new ArgumentException($"The acceptable values of {definition.Key} are for {description.AcceptableValues.ValueType.Name}, not {settingType.Name}."); }
+            ConfigFile = configFile;
+            Definition = definition;
+            SettingType = settingType;
+            Description = description;
+            DefaultValue = defaultValue;
+        }
+
+        public ConfigFile ConfigFile { get; }
+        public ConfigDefinition Definition { get; }
+        public ConfigDescription Description { get; }
+        public Type SettingType { get; }
+        public object DefaultValue { get; }
+        public abstract object BoxedValue { get; set; }
+
+        public string GetSerializedValue() => TomlTypeConverter.ConvertToString(BoxedValue, SettingType);
+
+        protected object ClampValue(object value)
+            => Description.AcceptableValues == null ? value : Description.AcceptableValues.Clamp(value);
+
+        internal void WriteDescription(StringBuilder text)
+        {
+            if (Description.Description.Length > 0)
+            {
+                foreach (string line in Description.Description.Split('\n')) { text.AppendLine("## " + line.TrimEnd('\r')); }
+            }
+            text.AppendLine("# Setting type: " + SettingType.Name);
+            text.AppendLine("# Default value: " + TomlTypeConverter.ConvertToString(DefaultValue, SettingType));
+            if (Description.AcceptableValues != null) { text.AppendLine(Description.AcceptableValues.ToDescriptionString()); }
+        }
+    }
+
+    public sealed class ConfigEntry<T> : ConfigEntryBase
+    {
+        T _value;
+
+        internal ConfigEntry(ConfigFile configFile, ConfigDefinition definition, T defaultValue, ConfigDescription description)
+            : base(configFile, definition, typeof(T), defaultValue, description)
+        {
+            _value = (T)ClampValue(defaultValue);
+        }
+
+        public event EventHandler SettingChanged;
+
+        public new T DefaultValue => (T)base.DefaultValue;
+
+        public T Value
+        {
+            get => _value;
+            set
+            {
+                T clamped = (T)ClampValue(value);
+                if (Equals(clamped, _value)) { return; }
+                _value = clamped;
+                SettingChanged?.Invoke(this, EventArgs.Empty);
+                ConfigFile.OnSettingChanged(this);
+            }
+        }
+
+        public override object BoxedValue { get => Value; set => Value = (T)value; }
+    }
+
+    public sealed class ConfigDefinition
+    {
+        public ConfigDefinition(string section, string key)
+        {
+            Section = section ?? throw new ArgumentNullException(nameof(section));
+            Key = key ?? throw new ArgumentNullException(nameof(key));
+        }
+
+        public string Section { get; }
+        public string Key { get; }
+
+        public override string ToString() => Section + "." + Key;
+    }
+
+    public sealed class ConfigDescription
+    {
+        public ConfigDescription(string description, AcceptableValueBase acceptableValues = null, params object[] tags)
+        {
+            Description = description ?? throw new ArgumentNullException(nameof(description));
+            AcceptableValues = acceptableValues;
+            Tags = tags ?? new object[0];
+        }
+
+        public string Description { get; }
+        public AcceptableValueBase AcceptableValues { get; }
+        public object[] Tags { get; }
+    }
+
+    public abstract class AcceptableValueBase
+    {
+        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
+
+        public Type ValueType { get; }
+        public abstract object Clamp(object value);
+        public abstract bool IsValid(object value);
+        public abstract string ToDescriptionString();
+    }
+
+    public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
+    {
+        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        {
+            if (minValue == null || maxValue == null) { throw new ArgumentNullException(minValue == null ? nameof(minValue) : nameof(maxValue)); }
+            if (minValue.CompareTo(maxValue) > 0) { throw new ArgumentException("minValue must not be greater than maxValue."); }
+            MinValue = minValue;
+            MaxValue = maxValue;
+        }
+
+        public T MinValue { get; }
+        public T MaxValue { get; }
+
+        // NaN compares below every number, so it clamps to the minimum and is never valid.
+        public override object Clamp(object value)
+        {
+            if (MinValue.CompareTo(value) > 0) { return MinValue; }
+            if (MaxValue.CompareTo(value) < 0) { return MaxValue; }
+            return value;
+        }
+
+        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
+
+        public override string ToDescriptionString()
+            => string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
+    }
+
+    public sealed class SettingChangedEventArgs : EventArgs
+    {
+        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
+
+        public ConfigEntryBase ChangedSetting { get; }
+    }
+}
