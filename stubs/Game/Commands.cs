@@ -10,7 +10,7 @@ namespace Game
     public static class Commands
     {
         const string Help = "commands: spawn PREFAB X Z, sign X Z TEXT, ward X Z, goto X Z, face X Z, run SPEED SECONDS, "
-            + "attack [secondary], equip NAME WEIGHT, unequip, use, wait SECONDS, look, quit";
+            + "attack [secondary], equip NAME WEIGHT, unequip, use, wait SECONDS, look, settings [KEY [VALUE SCOPE]], quit";
 
         // How `wait` lets game time pass: unpaced frames (tests); the console sets a paced wait.
         public static Action<float> Wait = seconds => Frames.Run(seconds);
@@ -31,6 +31,7 @@ namespace Game
                     case "ward": Build("guard_stone", At(a, 1), player).GetComponent<PrivateArea>().SetEnabled(true); break;
                     case "wait": Wait(F(a[1])); break;
                     case "look": Look(); break;
+                    case "settings": Settings.Run(a); break;
                     case "quit": Quit = true; Session.Stop(); break;
                     default:
                         if (player == null) Console.WriteLine(Session.Running ? "There is no player here." : "There is no world.");
