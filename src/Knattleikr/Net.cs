@@ -83,8 +83,8 @@ namespace PeldeBex.Knattleikr
                 GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
                 ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
                 // The sender's view may be stale: the ball may have changed hands, gone, or it may
-                // not be a ball, and a modified client may send any push from anywhere.
-                if (!Balls.Kickable(drop) || !drop.m_nview.IsOwner() || !KickMath.Plausible(push)
+                // not be a ball; balls may be off here; a modified client may send any push from anywhere.
+                if (!Plugin.On() || !Balls.Kickable(drop) || !drop.m_nview.IsOwner() || !KickMath.Plausible(push)
                     || Vector3.Distance(from, drop.transform.position) > KickMath.MaxKickDistance
                     || !Balls.WardAllows(drop.transform.position, playerId))
                 {

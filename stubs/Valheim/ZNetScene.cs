@@ -8,17 +8,21 @@ public class ZNetScene : MonoBehaviour
     public static ZNetScene instance;
     public List<GameObject> m_prefabs = new List<GameObject>();
     readonly Dictionary<ZDOID, ZNetView> m_instances = new Dictionary<ZDOID, ZNetView>();
-    Transform m_prefabRoot;
+    // Assets: made once per game start, they outlive every session (a mod may keep one).
+    static readonly List<GameObject> s_prefabs = new List<GameObject>();
+    static Transform s_prefabRoot;
 
     void Awake()
     {
         instance = this;
+        m_prefabs = s_prefabs;
+        if (s_prefabRoot != null) return;
+        s_prefabs.Clear();
         // Prefabs sit under an inactive object, as assets outside the scene: they never wake, move or
         // get found; their clones do.
         GameObject root = new GameObject("_Prefabs");
         root.SetActive(false);
-        root.transform.SetParent(transform);
-        m_prefabRoot = root.transform;
+        s_prefabRoot = root.transform;
         Item("TrophyDeer", "$item_trophy_deer", ItemDrop.ItemData.ItemType.Trophy, 2f);
         Item("TrophyBoar", "$item_trophy_boar", ItemDrop.ItemData.ItemType.Trophy, 2f);
         Item("TrophyNeck", "$item_trophy_neck", ItemDrop.ItemData.ItemType.Trophy, 1f);
@@ -34,7 +38,7 @@ public class ZNetScene : MonoBehaviour
     GameObject Prefab(string name, string layer, params Type[] parts)
     {
         GameObject go = new GameObject(name);
-        go.transform.SetParent(m_prefabRoot);
+        go.transform.SetParent(s_prefabRoot);
         go.layer = LayerMask.NameToLayer(layer);
         foreach (Type part in parts) go.AddComponent(part);
         m_prefabs.Add(go);
