@@ -25,6 +25,8 @@ namespace Knattleikr.Tests
         public static void Host(string world = "Pitch")
         {
             Session.Stop();
+            // A frame between sessions, as in the game, so the mod sees the world end.
+            Frames.Run(0.02f);
             Defaults();
             Session.Start(new Options { GameDir = Dir, World = world, Port = 0 });
             Frames.Run(0.1f);
