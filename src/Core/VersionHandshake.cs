@@ -32,8 +32,6 @@ namespace PeldeBex.Core
             _mod = mod;
             _config = config;
             _optional = optional;
-            // A second Init keeps the patches in place rather than running every handler twice.
-            if (Harmony.HasAnyPatches(mod.HarmonyId(ModInfo.VersionHandshakeGroup))) return;
             PatchGroup.Apply(mod, ModInfo.VersionHandshakeGroup,
                 typeof(NewConnectionPatch), typeof(PeerInfoPatch), typeof(DisconnectPatch), typeof(DestroyPatch));
         }

@@ -112,12 +112,6 @@ namespace UnityEngine
             return co;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (Coroutine co in Running)
-                if (ReferenceEquals(co.owner, owner)) co.stack.Clear();
-        }
-
         // Runs the coroutine to its next wait; a nested enumerator runs inside it until it ends.
         private static void Advance(Coroutine co)
         {

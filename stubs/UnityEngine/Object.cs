@@ -164,12 +164,6 @@ namespace UnityEngine
 
         public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
 
-        public T GetComponentInChildren<T>()
-        {
-            T[] all = GetComponentsInChildren<T>();
-            return all.Length > 0 ? all[0] : default;
-        }
-
         public T[] GetComponentsInChildren<T>()
         {
             var found = new List<T>();
@@ -210,7 +204,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() => gameObject.GetComponent<T>();
-        public T GetComponentInChildren<T>() => gameObject.GetComponentInChildren<T>();
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
     }
 
@@ -224,7 +217,6 @@ namespace UnityEngine
         internal bool awoken, started;
 
         public Coroutine StartCoroutine(IEnumerator routine) => Frames.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => Frames.StopCoroutines(this);
     }
 
     // World positions only: a child does not follow its parent.
@@ -236,15 +228,12 @@ namespace UnityEngine
         public Vector3 position { get; set; }
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 forward => rotation * Vector3.forward;
-        public int childCount => children.Count;
 
         public Transform parent
         {
             get => parentField;
             set => SetParent(value);
         }
-
-        public Transform GetChild(int index) => children[index];
 
         public void SetParent(Transform p)
         {

@@ -7,7 +7,6 @@ namespace UnityEngine
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-    public enum ForceMode { Force, Acceleration, Impulse, VelocityChange }
 
     public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
 
@@ -154,16 +153,6 @@ namespace UnityEngine
         {
             _sleeping = true;
             _velocity = angularVelocity = Vector3.zero;
-        }
-
-        public bool IsSleeping() => _sleeping;
-
-        public void AddForce(Vector3 force, ForceMode mode)
-        {
-            // Force and Impulse act through the mass; Force and Acceleration act over one fixed step.
-            if (mode == ForceMode.Force || mode == ForceMode.Impulse) force /= mass;
-            if (mode == ForceMode.Force || mode == ForceMode.Acceleration) force *= Time.fixedDeltaTime;
-            linearVelocity += force;
         }
 
         internal void Simulate(float dt)
