@@ -2,7 +2,6 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Reflection;
 using UnityEngine;
 
 namespace Game
@@ -120,8 +119,6 @@ namespace Game
             else Console.WriteLine("Nothing to pick up.");
         }
 
-        static readonly FieldInfo ZdoData = typeof(ZDO).GetField("m_data", BindingFlags.Instance | BindingFlags.NonPublic);
-
         static void Look()
         {
             Player p = Player.m_localPlayer;
@@ -139,18 +136,20 @@ namespace Game
                 Console.WriteLine($"Ward at {ward.transform.position} radius {ward.m_radius} by {ward.m_piece.GetCreator()}" + (ward.IsEnabled() ? "" : " (off)"));
         }
 
-        // The ZDO's strings and longs by key hash, as the game does not know the plugins' names;
-        // a long that is a network time shows how far it is from now.
+        // The ZDO's strings and longs by key, named where this game hashed the name; a long that is a
+        // network time shows how far it is from now.
         static string Data(ZDO zdo)
         {
             List<string> parts = new List<string>();
             long now = ZNet.instance != null ? ZNet.instance.GetTime().Ticks : 0L;
-            foreach (KeyValuePair<int, object> entry in (Dictionary<int, object>)ZdoData.GetValue(zdo))
+            foreach (KeyValuePair<int, object> entry in zdo.m_data)
             {
-                if (entry.Value is string s) parts.Add($"{entry.Key}=\"{s}\"");
+                string key;
+                lock (StringExtensionMethods.s_names) key = StringExtensionMethods.s_names.TryGetValue(entry.Key, out string name) ? name : entry.Key.ToString();
+                if (entry.Value is string s) parts.Add($"{key}=\"{s}\"");
                 else if (entry.Value is long l && Math.Abs(l - now) < TimeSpan.TicksPerDay)
-                    parts.Add(string.Format(CultureInfo.InvariantCulture, l > now ? "{0}=in {1:F1} s" : "{0}={1:F1} s ago", entry.Key, Math.Abs(l - now) / 1e7));
-                else if (entry.Value is long other) parts.Add($"{entry.Key}={other}");
+                    parts.Add(string.Format(CultureInfo.InvariantCulture, l > now ? "{0}=in {1:F1} s" : "{0}={1:F1} s ago", key, Math.Abs(l - now) / 1e7));
+                else if (entry.Value is long other) parts.Add($"{key}={other}");
             }
             return parts.Count == 0 ? "" : " data " + string.Join(", ", parts);
         }

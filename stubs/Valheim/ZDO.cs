@@ -5,11 +5,15 @@ using UnityEngine;
 
 public static class StringExtensionMethods
 {
+    // Each name hashed here, so the console's `look` can show a ZDO's keys by name.
+    public static readonly Dictionary<int, string> s_names = new Dictionary<int, string>();
+
     // string.GetHashCode differs per process, so peers need a hash of their own.
     public static int GetStableHashCode(this string str)
     {
         int hash = 5381;
         foreach (char c in str) hash = hash * 33 ^ c;
+        lock (s_names) s_names[hash] = str;
         return hash;
     }
 }
@@ -53,7 +57,7 @@ public class ZDO
     int m_prefab;
     Vector3 m_position;
     Quaternion m_rotation = Quaternion.identity;
-    Dictionary<int, object> m_data = new Dictionary<int, object>();
+    public Dictionary<int, object> m_data = new Dictionary<int, object>();
     // What this peer last sent, so ZDOMan sends a ZDO only when something changed.
     bool m_sent;
     uint m_sentData, m_sentOwner;
@@ -90,12 +94,6 @@ public class ZDO
     public void Set(int hash, string value) => Put(hash, value ?? "");
     public void Set(int hash, bool value) => Put(hash, value);
     public void Set(int hash, Vector3 value) => Put(hash, value);
-    public void Set(string name, long value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, int value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, float value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, string value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, bool value) => Set(name.GetStableHashCode(), value);
-    public void Set(string name, Vector3 value) => Set(name.GetStableHashCode(), value);
 
     public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
