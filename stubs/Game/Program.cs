@@ -24,7 +24,8 @@ namespace Game
             Session.Start(options);
 
             // Lines are read on their own thread and run on the game thread between frames. At the end of
-            // the input the game quits, but a dedicated server runs on until it is stopped.
+            // the input the game quits, but a dedicated server runs on until it is stopped. A session that
+            // ends (a client refused or disconnected) leaves the game running, as at the game's main menu.
             ConcurrentQueue<string> lines = new ConcurrentQueue<string>();
             new Thread(() =>
             {
@@ -37,15 +38,15 @@ namespace Game
             Commands.Wait = seconds => resume = Time.time + seconds;
             Stopwatch clock = Stopwatch.StartNew();
             double last = 0;
-            while (Session.Running)
+            while (!Commands.Quit)
             {
                 Thread.Sleep(15);
                 double now = clock.Elapsed.TotalSeconds;
                 Frames.Step((float)(now - last));
                 last = now;
-                while (Session.Running && Time.time >= resume && lines.TryDequeue(out string line)) Commands.Run(line);
+                while (!Commands.Quit && Time.time >= resume && lines.TryDequeue(out string line)) Commands.Run(line);
             }
-            return Commands.Quit ? 0 : 1;
+            return 0;
         }
     }
 }

@@ -23,7 +23,9 @@ namespace Game
             Options o = new Options();
             for (int i = 0; i < args.Length; i++)
             {
-                string next = i + 1 < args.Length ? args[i + 1] : throw new ArgumentException("missing value after " + args[i]);
+                // Flags take no value, so they may come last.
+                string next = i + 1 < args.Length ? args[i + 1]
+                    : args[i] is "--solo" or "--dedicated" ? null : throw new ArgumentException("missing value after " + args[i]);
                 switch (args[i])
                 {
                     case "--solo": o.Solo = true; continue;
