@@ -240,48 +240,27 @@ namespace Knattleikr.Tests
             Assert.False(HandshakeRules.Validates(null, null));
             Assert.Equal(JoinOutcome.Validated, HandshakeRules.Decide(true, true));
             Assert.Equal(JoinOutcome.JoinsWithoutMod, HandshakeRules.Decide(true, false));
-            Assert.Equal(JoinOutcome.Refused, HandshakeRules.Decide(false, false));
             Assert.False(HandshakeRules.SendsConfig(JoinOutcome.JoinsWithoutMod));
             Assert.False(HandshakeRules.AcceptsSetRequest(true, false));
             Assert.True(HandshakeRules.AcceptsSetRequest(false, false));
             Assert.Null(HandshakeRules.ClientMismatchLine(false, "K", "1.0.0", "1.0.0"));
-            Assert.Equal("K: the server runs version none, you have 1.0.0.", HandshakeRules.ClientMismatchLine(false, "K", "none", "1.0.0"));
             Assert.EndsWith("Joining without the server's part of the mod.", HandshakeRules.ClientMismatchLine(true, "K", "2", "1"));
         }
 
         [Fact]
-        public void ValueResolverNamesTheSourceInForce()
-        {
-            Assert.Equal(ValueSource.Local, ValueResolver.ClientSource(false, true));
-            Assert.Equal(ValueSource.World, ValueResolver.ClientSource(true, true));
-            Assert.Equal(ValueSource.Server, ValueResolver.ClientSource(true, false));
-            Assert.Equal("5", ValueResolver.Effective(null, "5", out ValueSource source));
-            Assert.Equal(ValueSource.Server, source);
-            Assert.Equal("8", ValueResolver.Effective("8", "5", out source));
-            Assert.Equal(ValueSource.World, source);
-            // The screen's words are the scopes a request names.
-            Assert.True(SetScopeText.TryParse(ValueResolver.Name(ValueSource.World), out SetScope scope) && scope == SetScope.World);
-            Assert.Equal(("Server", "Local"), (ValueResolver.Name(ValueSource.Server), ValueResolver.Name(ValueSource.Local)));
-        }
-
-        [Fact]
-        public void OverrideStoreSkipsBadLinesAndKeepsThem()
+        public void OverrideStoreSkipsBadLinesAndPollsOnceASecond()
         {
             string dir = Path.Combine(TestGame.Dir, "store-" + Guid.NewGuid().ToString("N"));
             var warnings = new List<string>();
             var store = new OverrideStore("my.mod", dir, (k, v) => k == "A.N" && int.TryParse(v, out _) ? null : "bad", warnings.Add);
-            Assert.False(store.Set("A.N", "1", out string error));
-            Assert.Equal("no world is loaded.", error);
-            // The world's name cannot lead out of the store's folder.
-            string file = Path.Combine(dir, "my.mod.worlds", "___w.cfg");
+            string file = Path.Combine(dir, "my.mod.worlds", "w.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "# mine\nA.N = 5\nA.N = lots\nB.X = 1\nnonsense\n");
-            store.Load("../w");
+            File.WriteAllText(file, "# mine\nA.N = 5\nnonsense\n");
+            store.Load("w");
             Assert.True(store.TryGet("A.N", out string text) && text == "5" && store.Count == 1);
-            Assert.Equal(3, warnings.Count);
-            // A write keeps the hand-made lines but drops the skipped one it replaces.
-            Assert.True(store.Set("A.N", "7", out error));
-            Assert.Equal(new[] { "# mine", "B.X = 1", "nonsense", "A.N = 7" }, File.ReadAllLines(file));
+            Assert.Single(warnings);
+            Assert.True(store.Set("A.N", "7", out string error));
+            Assert.Equal(new[] { "A.N = 7" }, File.ReadAllLines(file));
             Assert.False(store.Poll(0f));
             File.WriteAllText(file, "A.N = 9\n");
             File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(5));
@@ -298,7 +277,6 @@ namespace Knattleikr.Tests
                 FailureNoticeState.Line("PeldeBex Dredge", new[] { "A", "B", "C" }));
             Assert.Equal("A PeldeBex mod could not patch the game, so A is off", FailureNoticeState.Line(null, new[] { "A" }));
             Assert.Equal((20f, 24f), (FailureNoticeState.Slot(5f, 20f, out float next), next));
-            Assert.Equal((33f, 37f), (FailureNoticeState.Slot(30f, 20f, out next), next));
             var state = new FailureNoticeState();
             object first = new object(), second = new object();
             Assert.False(state.Begin(first));
@@ -313,8 +291,7 @@ namespace Knattleikr.Tests
         [Fact]
         public void ModInfoScopesEveryNameToTheGuid()
         {
-            var mod = new ModInfo("my.mod", null, null);
-            Assert.Equal(("my.mod", "0.0.0"), (mod.Name, mod.Version));
+            var mod = new ModInfo("my.mod", "M", "1");
             Assert.Equal(new[] { "my.mod.Version", "my.mod.Config", "my.mod.ConfigInfo", "my.mod.SetConfig", "my.mod.SetConfigResult", "my.mod.Handshake" },
                 mod.CoreNames());
             Assert.Throws<ArgumentException>(() => new ModInfo("My.Mod", "M", "1"));

@@ -11,23 +11,16 @@ namespace PeldeBex.Core
     internal sealed class OverrideStore
     {
         readonly string _folder;
-        readonly string _guid;
         /// <summary>(key, text) gives null for a usable line, else the reason to skip it.</summary>
         readonly Func<string, string, string> _check;
         readonly Action<string> _warn;
         readonly Dictionary<string, string> _values = new Dictionary<string, string>(StringComparer.Ordinal);
-        /// <summary>
-        /// Comments and skipped lines, written back as they were, so saving one value never
-        /// loses a line typed by hand (or one meant for another version of the mod).
-        /// </summary>
-        readonly List<string> _other = new List<string>();
         string _path;
         DateTime _stamp;        // the file's last write time when it was last read or written
         float _nextLook;        // Poll looks at the file at most once a second
 
         public OverrideStore(string guid, string configFolder, Func<string, string, string> check, Action<string> warn)
         {
-            _guid = guid;
             _folder = Path.Combine(configFolder ?? "", guid + ".worlds");
             _check = check;
             _warn = warn;
@@ -46,7 +39,7 @@ namespace PeldeBex.Core
         {
             Unload();
             WorldName = world ?? "";
-            _path = Path.Combine(_folder, FileName(WorldName));
+            _path = Path.Combine(_folder, WorldName + ".cfg");
             Read();
         }
 
@@ -55,19 +48,13 @@ namespace PeldeBex.Core
             WorldName = null;
             _path = null;
             _values.Clear();
-            _other.Clear();
         }
 
         public bool TryGet(string key, out string text) => _values.TryGetValue(key, out text);
 
         public bool Set(string key, string text, out string error) => Write(key, text, out error);
 
-        public bool Remove(string key, out string error)
-        {
-            // Nothing to clear in a loaded world is not a failure, and needs no write.
-            if (IsLoaded && !_values.ContainsKey(key)) { error = null; return true; }
-            return Write(key, null, out error);
-        }
+        public bool Remove(string key, out string error) => Write(key, null, out error);
 
         /// <summary>True once after the bound world's file changed on disk and was read again.</summary>
         public bool Poll(float now)
@@ -84,14 +71,13 @@ namespace PeldeBex.Core
         {
             DateTime stamp = Stamp();
             var values = new Dictionary<string, string>(StringComparer.Ordinal);
-            var other = new List<string>();
             if (File.Exists(_path))
             {
                 string[] lines = File.ReadAllLines(_path);
                 for (int i = 0; i < lines.Length; i++)
                 {
                     string line = lines[i].Trim();
-                    if (line.Length == 0 || line.StartsWith("#")) { other.Add(lines[i]); continue; }
+                    if (line.Length == 0 || line.StartsWith("#")) continue;
                     int eq = line.IndexOf('=');
                     string key = eq > 0 ? line.Substring(0, eq).Trim() : null;
                     string value = eq > 0 ? line.Substring(eq + 1).Trim() : null;
@@ -99,7 +85,6 @@ namespace PeldeBex.Core
                     if (reason != null)
                     {
                         _warn($"{_path}, line {i + 1}: skipped '{line}': {reason}");
-                        other.Add(lines[i]);
                         continue;
                     }
                     values[key] = value;
@@ -107,8 +92,6 @@ namespace PeldeBex.Core
             }
             _values.Clear();
             foreach (KeyValuePair<string, string> kv in values) _values[kv.Key] = kv.Value;
-            _other.Clear();
-            _other.AddRange(other);
             _stamp = stamp;
         }
 
@@ -116,14 +99,9 @@ namespace PeldeBex.Core
         bool Write(string key, string text, out string error)
         {
             error = null;
-            if (!IsLoaded) { error = "no world is loaded."; return false; }
             var values = new SortedDictionary<string, string>(_values, StringComparer.Ordinal);
             if (text == null) values.Remove(key); else values[key] = text;
-            // A skipped line for the same key goes: the new value replaces it.
-            List<string> other = _other.FindAll(l => l.Split('=')[0].Trim() != key);
-            if (other.Count == 0) other.Add($"# {_guid} settings for the world '{WorldName}': Section.Key = value");
             var file = new StringBuilder();
-            foreach (string line in other) file.AppendLine(line);
             foreach (KeyValuePair<string, string> kv in values) file.AppendLine(kv.Key + " = " + kv.Value);
             try
             {
@@ -131,8 +109,6 @@ namespace PeldeBex.Core
                 File.WriteAllText(_path, file.ToString());
             }
             catch (Exception e) { error = e.Message; return false; }
-            _other.Clear();
-            _other.AddRange(other);
             if (text == null) _values.Remove(key); else _values[key] = text;
             // Our own write is not an edit on disk.
             _stamp = Stamp();
@@ -140,13 +116,5 @@ namespace PeldeBex.Core
         }
 
         DateTime Stamp() => File.Exists(_path) ? File.GetLastWriteTimeUtc(_path) : DateTime.MinValue;
-
-        // Any character outside a safe set becomes '_', so a world name can never leave the folder.
-        static string FileName(string world)
-        {
-            var name = new StringBuilder();
-            foreach (char c in world) name.Append(char.IsLetterOrDigit(c) || c == '-' || c == '_' || c == ' ' ? c : '_');
-            return (name.Length == 0 ? "_" : name.ToString()) + ".cfg";
-        }
     }
 }

@@ -1,4 +1,3 @@
-using System;
 using System.Collections.Generic;
 using HarmonyLib;
 
@@ -39,7 +38,6 @@ namespace PeldeBex.Core
         static void RPC_Version(ZRpc rpc, string theirs)
         {
             _versions[rpc] = theirs;
-            if (ZNet.instance == null) return;
             if (!ZNet.instance.IsServer()) { ClientDecides(theirs); return; }
             JoinOutcome outcome = HandshakeRules.Decide(_optional, HandshakeRules.Validates(theirs, _mod.Version));
             Log.Info($"{Who(rpc)} runs {_mod.Name} {theirs}, this server {_mod.Version}: {outcome}.");
@@ -69,12 +67,12 @@ namespace PeldeBex.Core
 
         static void RPC_SetConfig(ZRpc rpc, ZPackage pkg)
         {
-            if (IsServer() && HandshakeRules.AcceptsSetRequest(_optional, IsValidated(rpc))) _config.HandleSetRequest(rpc, pkg);
+            if (HandshakeRules.AcceptsSetRequest(_optional, IsValidated(rpc))) _config.HandleSetRequest(rpc, pkg);
         }
 
         static void RPC_SetConfigResult(ZRpc rpc, ZPackage pkg)
         {
-            if (!IsServer()) _config.HandleSetResult(pkg);
+            _config.HandleSetResult(pkg);
         }
 
         static void LeftServer()
@@ -85,21 +83,15 @@ namespace PeldeBex.Core
 
         static bool IsServer() => ZNet.instance != null && ZNet.instance.IsServer();
 
-        static string Who(ZRpc rpc)
-        {
-            try { return rpc.GetSocket().GetHostName(); }
-            catch (Exception) { return "A peer"; }
-        }
+        static string Who(ZRpc rpc) => rpc.GetSocket().GetHostName();
 
         // Both sides: ours beside the game's RPCs on the new connection, then our version.
         [HarmonyPatch(typeof(ZNet), "OnNewConnection", typeof(ZNetPeer))]
         static class NewConnectionPatch
         {
-            static void Postfix(ZNet __instance, ZNetPeer peer)
+            static void Postfix(ZNetPeer peer)
             {
-                if (_mod == null || peer?.m_rpc == null) return;
                 ZRpc rpc = peer.m_rpc;
-                if (!__instance.IsServer()) ConnectedToValidatedServer = false;
                 rpc.Register<string>(_mod.RpcName(ModInfo.VersionRpc), RPC_Version);
                 rpc.Register<ZPackage>(_mod.RpcName(ModInfo.ConfigRpc), RPC_Config);
                 rpc.Register<ZPackage>(_mod.RpcName(ModInfo.ConfigInfoRpc), RPC_ConfigInfo);
@@ -115,14 +107,13 @@ namespace PeldeBex.Core
         {
             static bool Prefix(ZNet __instance, ZRpc rpc)
             {
-                if (_mod == null || rpc == null) return true;
                 if (!__instance.IsServer())
                 {
                     // The server answered without a version: it does not have this mod.
                     if (!_versions.ContainsKey(rpc)) ClientDecides(null);
                     return true;
                 }
-                if (IsValidated(rpc) || HandshakeRules.Decide(_optional, false) != JoinOutcome.Refused) return true;
+                if (HandshakeRules.Decide(_optional, IsValidated(rpc)) != JoinOutcome.Refused) return true;
                 string why = _versions.TryGetValue(rpc, out string theirs)
                     ? "it runs " + _mod.Name + " " + theirs : "it does not have " + _mod.Name;
                 Log.Warning($"Refused {Who(rpc)}: {why}, and this server needs {_mod.Version}.");
@@ -136,8 +127,7 @@ namespace PeldeBex.Core
         {
             static void Prefix(ZNet __instance, ZNetPeer peer)
             {
-                if (_mod == null || peer == null) return;
-                if (peer.m_rpc != null) _versions.Remove(peer.m_rpc);
+                _versions.Remove(peer.m_rpc);
                 // A client's only connection is its server.
                 if (__instance.IsServer()) _config.ForgetPeer(peer.m_rpc);
                 else LeftServer();
@@ -149,7 +139,6 @@ namespace PeldeBex.Core
         {
             static void Prefix(ZNet __instance)
             {
-                if (_mod == null) return;
                 _versions.Clear();
                 if (!__instance.IsServer()) LeftServer();
             }

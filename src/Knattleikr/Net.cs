@@ -1,4 +1,3 @@
-using System;
 using UnityEngine;
 using PeldeBex.Core;
 
@@ -25,7 +24,7 @@ namespace PeldeBex.Knattleikr
             pkg.Write(push.Y);
             pkg.Write(push.Z);
             pkg.Write(playerId);
-            pkg.Write(kicker ?? "");
+            pkg.Write(kicker);
             pkg.Write(from);
             Send(owner, Names.KickRpc, pkg);
         }
@@ -42,9 +41,9 @@ namespace PeldeBex.Knattleikr
         {
             ZPackage pkg = Begin();
             pkg.Write(goal);
-            pkg.Write(kicker ?? "");
-            pkg.Write(side ?? "");
-            pkg.Write(itemName ?? "");
+            pkg.Write(kicker);
+            pkg.Write(side);
+            pkg.Write(itemName);
             Send(ZRoutedRpc.Everybody, Names.GoalRpc, pkg);
         }
 
@@ -71,64 +70,42 @@ namespace PeldeBex.Knattleikr
 
         private static void OnKick(long sender, ZPackage pkg)
         {
-            try
-            {
-                if (!Ours(sender, pkg, "kick")) return;
-                ZDOID id = pkg.ReadZDOID();
-                Push push = new Push(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
-                long playerId = pkg.ReadLong();
-                string kicker = pkg.ReadString();
-                Vector3 from = pkg.ReadVector3();
+            if (!Ours(sender, pkg, "kick")) return;
+            ZDOID id = pkg.ReadZDOID();
+            Push push = new Push(pkg.ReadSingle(), pkg.ReadSingle(), pkg.ReadSingle());
+            long playerId = pkg.ReadLong();
+            string kicker = pkg.ReadString();
+            Vector3 from = pkg.ReadVector3();
 
-                GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
-                ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
-                // The sender's view may be stale: the ball may have changed hands, gone, or it may
-                // not be a ball; balls may be off here; a modified client may send any push from anywhere.
-                if (!Plugin.On() || !Balls.Kickable(drop) || !drop.m_nview.IsOwner() || !KickMath.Plausible(push)
-                    || Vector3.Distance(from, drop.transform.position) > KickMath.MaxKickDistance
-                    || !Balls.WardAllows(drop.transform.position, playerId))
-                {
-                    Log.Debug($"Dropped a kick from {kicker} ({sender}) on {id}.");
-                    return;
-                }
-                Balls.Apply(drop, push, kicker);
-            }
-            catch (Exception e)
+            GameObject go = ZNetScene.instance != null ? ZNetScene.instance.FindInstance(id) : null;
+            ItemDrop drop = go != null ? go.GetComponent<ItemDrop>() : null;
+            // The sender's view may be stale: the ball may have changed hands, gone, or it may
+            // not be a ball, and a modified client may send any push from anywhere.
+            if (!Plugin.On() || !Balls.Kickable(drop) || !drop.m_nview.IsOwner() || !KickMath.Plausible(push)
+                || Vector3.Distance(from, drop.transform.position) > KickMath.MaxKickDistance
+                || !Balls.WardAllows(drop.transform.position, playerId))
             {
-                Log.Warning($"A kick from {sender} could not be read: {e.Message}");
+                Log.Debug($"Dropped a kick from {kicker} ({sender}) on {id}.");
+                return;
             }
+            Balls.Apply(drop, push, kicker);
         }
 
         private static void OnScore(long sender, ZPackage pkg)
         {
-            try
-            {
-                if (!Ours(sender, pkg, "point")) return;
-                ZDOID goal = pkg.ReadZDOID();
-                ZDOID ball = pkg.ReadZDOID();
-                ZDO zdo = ZDOMan.instance != null ? ZDOMan.instance.GetZDO(goal) : null;
-                // Only the owner writes the sign's text, so two peers never both add the point.
-                if (zdo == null || !zdo.IsOwner()) return;
-                string text = Goals.AddPointOnOwner(zdo);
-                Log.Debug($"Point from {sender} for ball {ball}: the sign reads {text ?? "(not a goal)"}.");
-            }
-            catch (Exception e)
-            {
-                Log.Warning($"A point from {sender} could not be read: {e.Message}");
-            }
+            if (!Ours(sender, pkg, "point")) return;
+            ZDO zdo = ZDOMan.instance.GetZDO(pkg.ReadZDOID());
+            ZDOID ball = pkg.ReadZDOID();
+            // Only the owner writes the sign's text, so two peers never both add the point.
+            if (zdo == null || !zdo.IsOwner()) return;
+            string text = Goals.AddPointOnOwner(zdo);
+            Log.Debug($"Point from {sender} for ball {ball}: the sign reads {text ?? "(not a goal)"}.");
         }
 
         private static void OnGoal(long sender, ZPackage pkg)
         {
-            try
-            {
-                if (!Ours(sender, pkg, "goal")) return;
-                Goals.Announce(pkg.ReadVector3(), pkg.ReadString(), pkg.ReadString(), pkg.ReadString());
-            }
-            catch (Exception e)
-            {
-                Log.Warning($"A goal from {sender} could not be read: {e.Message}");
-            }
+            if (!Ours(sender, pkg, "goal")) return;
+            Goals.Announce(pkg.ReadVector3(), pkg.ReadString(), pkg.ReadString(), pkg.ReadString());
         }
     }
 }

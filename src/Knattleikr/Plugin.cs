@@ -21,7 +21,7 @@ namespace PeldeBex.Knattleikr
         // The ball game runs only with the mod on and balls switched on.
         public static bool On()
         {
-            return Cfg != null && Cfg.Enabled.Value && Cfg.BallEnabled.Value;
+            return Cfg.Enabled.Value && Cfg.BallEnabled.Value;
         }
 
         private void Awake()
