@@ -38,7 +38,7 @@ namespace BepInEx.Bootstrap
                 {
                     if (type.IsAbstract || !typeof(BaseUnityPlugin).IsAssignableFrom(type)) { continue; }
                     var meta = (BepInPlugin)Attribute.GetCustomAttribute(type, typeof(BepInPlugin));
-                    if (meta != null) { StartPlugin(type, meta, dll); }
+                    if (meta != null) { StartPlugin(type, meta); }
                 }
             }
             Log.LogMessage($"Chainloader startup complete, {PluginInfos.Count} plugin(s) loaded.");
@@ -50,20 +50,17 @@ namespace BepInEx.Bootstrap
             string name = AssemblyName.GetAssemblyName(dll).Name;
             Assembly asm = AppDomain.CurrentDomain.GetAssemblies().FirstOrDefault(a => a.GetName().Name == name)
                 ?? Assembly.LoadFrom(dll);
-            try { return asm.GetTypes(); }
-            catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); }
+            return asm.GetTypes();
         }
 
-        static void StartPlugin(Type type, BepInPlugin meta, string dll)
+        static void StartPlugin(Type type, BepInPlugin meta)
         {
-            if (PluginInfos.ContainsKey(meta.GUID)) { Log.LogWarning($"Skipping [{meta.Name}]: {meta.GUID} is already loaded."); return; }
             Log.LogInfo($"Loading [{meta.Name} {meta.Version}]");
             var go = new GameObject("BepInEx_Manager");
             try
             {
                 var plugin = (BaseUnityPlugin)go.AddComponent(type);
-                plugin.Info.Location = dll;
-                PluginInfos[meta.GUID] = plugin.Info;
+                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
             }
             catch (Exception e)
             {

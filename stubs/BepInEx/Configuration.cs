@@ -20,8 +20,6 @@ namespace BepInEx.Configuration
         // Set while values come from the file, so they are not written straight back.
         bool _loading;
 
-        public ConfigFile(string configPath, bool saveOnInit) : this(configPath, saveOnInit, null) { }
-
         public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
@@ -38,16 +36,9 @@ namespace BepInEx.Configuration
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription)
         {
-            if (!TomlTypeConverter.CanConvert(typeof(T))) { throw new ArgumentException($"Type {typeof(T)} is not supported by the config system."); }
-            ConfigEntryBase existing = Find(section, key);
-            if (existing != null)
-            {
-                return existing as ConfigEntry<T>
-                    ?? throw new InvalidOperationException($"{section}.{key} is already bound as {existing.SettingType.Name}.");
-            }
-            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription ?? new ConfigDescription(""));
+            var entry = new ConfigEntry<T>(this, new ConfigDefinition(section, key), defaultValue, configDescription);
             _entries.Add(entry);
             if (_orphans.TryGetValue((section, key), out string text))
             {
@@ -60,34 +51,29 @@ namespace BepInEx.Configuration
 
         public void Reload()
         {
-            var values = new List<KeyValuePair<(string, string), string>>();
+            // A file that cannot be read throws here, before any value changes; a bad value is skipped in Load.
+            string[] lines = File.ReadAllLines(ConfigFilePath);
+            _orphans.Clear();
             string section = "";
-            foreach (string raw in File.ReadAllLines(ConfigFilePath))
+            foreach (string raw in lines)
             {
                 string line = raw.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) { continue; }
                 if (line.StartsWith("[") && line.EndsWith("]")) { section = line.Substring(1, line.Length - 2).Trim(); continue; }
                 int eq = line.IndexOf('=');
-                if (eq > 0) { values.Add(new KeyValuePair<(string, string), string>((section, line.Substring(0, eq).Trim()), line.Substring(eq + 1).Trim())); }
-            }
-            // Read fully before anything changes, so an unreadable file leaves every value as it was.
-            _orphans.Clear();
-            foreach (var item in values)
-            {
-                ConfigEntryBase entry = Find(item.Key.Item1, item.Key.Item2);
-                if (entry == null) { _orphans[item.Key] = item.Value; }
-                else { Load(entry, item.Value); }
+                if (eq <= 0) { continue; }
+                string key = line.Substring(0, eq).Trim(), value = line.Substring(eq + 1).Trim();
+                ConfigEntryBase entry = Find(section, key);
+                if (entry == null) { _orphans[(section, key)] = value; }
+                else { Load(entry, value); }
             }
         }
 
         public void Save()
         {
             var text = new StringBuilder();
-            if (_owner != null)
-            {
-                text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
-                text.AppendLine($"## Plugin GUID: {_owner.GUID}").AppendLine();
-            }
+            text.AppendLine($"## Settings file was created by plugin {_owner.Name} v{_owner.Version}");
+            text.AppendLine($"## Plugin GUID: {_owner.GUID}").AppendLine();
             // Sections in the order first bound or read; orphans go under their own section.
             var sections = _entries.Select(e => e.Definition.Section).Concat(_orphans.Keys.Select(k => k.Section)).Distinct();
             foreach (string section in sections)
@@ -129,8 +115,6 @@ namespace BepInEx.Configuration
     {
         protected ConfigEntryBase(ConfigFile configFile, ConfigDefinition definition, Type settingType, object defaultValue, ConfigDescription description)
         {
-            if (description.AcceptableValues != null && !description.AcceptableValues.ValueType.IsAssignableFrom(settingType))
-            { throw new ArgumentException($"The acceptable values of {definition.Key} are for {description.AcceptableValues.ValueType.Name}, not {settingType.Name}."); }
             ConfigFile = configFile;
             Definition = definition;
             SettingType = settingType;
@@ -172,8 +156,6 @@ namespace BepInEx.Configuration
             _value = (T)ClampValue(defaultValue);
         }
 
-        public event EventHandler SettingChanged;
-
         public new T DefaultValue => (T)base.DefaultValue;
 
         public T Value
@@ -184,7 +166,6 @@ namespace BepInEx.Configuration
                 T clamped = (T)ClampValue(value);
                 if (Equals(clamped, _value)) { return; }
                 _value = clamped;
-                SettingChanged?.Invoke(this, EventArgs.Empty);
                 ConfigFile.OnSettingChanged(this);
             }
         }
@@ -196,21 +177,19 @@ namespace BepInEx.Configuration
     {
         public ConfigDefinition(string section, string key)
         {
-            Section = section ?? throw new ArgumentNullException(nameof(section));
-            Key = key ?? throw new ArgumentNullException(nameof(key));
+            Section = section;
+            Key = key;
         }
 
         public string Section { get; }
         public string Key { get; }
-
-        public override string ToString() => Section + "." + Key;
     }
 
     public sealed class ConfigDescription
     {
         public ConfigDescription(string description, AcceptableValueBase acceptableValues = null)
         {
-            Description = description ?? throw new ArgumentNullException(nameof(description));
+            Description = description;
             AcceptableValues = acceptableValues;
         }
 
@@ -220,9 +199,6 @@ namespace BepInEx.Configuration
 
     public abstract class AcceptableValueBase
     {
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
-        public Type ValueType { get; }
         public abstract object Clamp(object value);
         public abstract bool IsValid(object value);
         public abstract string ToDescriptionString();
@@ -230,10 +206,8 @@ namespace BepInEx.Configuration
 
     public class AcceptableValueRange<T> : AcceptableValueBase where T : IComparable
     {
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
-            if (minValue == null || maxValue == null) { throw new ArgumentNullException(minValue == null ? nameof(minValue) : nameof(maxValue)); }
-            if (minValue.CompareTo(maxValue) > 0) { throw new ArgumentException("minValue must not be greater than maxValue."); }
             MinValue = minValue;
             MaxValue = maxValue;
         }

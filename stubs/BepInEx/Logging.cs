@@ -9,18 +9,12 @@ namespace BepInEx.Logging
         // Null means console only.
         public static string LogFilePath { get; set; }
 
-        // Watcher threads may log too; lines must not interleave in the file.
-        static readonly object Gate = new object();
-
         internal static void Write(string level, string source, object message)
         {
             string line = $"[{level,-7}:{source}] {message}";
-            lock (Gate)
-            {
-                // Looked up each time so a test can redirect the console.
-                Console.Out.WriteLine(line);
-                if (LogFilePath != null) { File.AppendAllText(LogFilePath, line + Environment.NewLine); }
-            }
+            // Looked up each time so a test can redirect the console.
+            Console.Out.WriteLine(line);
+            if (LogFilePath != null) { File.AppendAllText(LogFilePath, line + Environment.NewLine); }
         }
     }
 

@@ -26,23 +26,17 @@ namespace BepInEx
     {
         public BepInPlugin Metadata { get; internal set; }
         public BaseUnityPlugin Instance { get; internal set; }
-        public string Location { get; internal set; }
     }
 
     public static class Paths
     {
-        // Until the chainloader says otherwise, the working directory is the game folder.
-        static Paths() { SetRoot(Directory.GetCurrentDirectory()); }
-
-        public static string GameRootPath { get; private set; }
         public static string BepInExRootPath { get; private set; }
         public static string PluginPath { get; private set; }
         public static string ConfigPath { get; private set; }
 
         internal static void SetRoot(string gameRoot)
         {
-            GameRootPath = Path.GetFullPath(gameRoot);
-            BepInExRootPath = Path.Combine(GameRootPath, "BepInEx");
+            BepInExRootPath = Path.Combine(Path.GetFullPath(gameRoot), "BepInEx");
             PluginPath = Path.Combine(BepInExRootPath, "plugins");
             ConfigPath = Path.Combine(BepInExRootPath, "config");
         }
@@ -53,13 +47,10 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             var meta = (BepInPlugin)Attribute.GetCustomAttribute(GetType(), typeof(BepInPlugin));
-            if (meta == null) { throw new InvalidOperationException($"{GetType().FullName} has no [BepInPlugin] attribute."); }
-            Info = new PluginInfo { Metadata = meta, Instance = this, Location = GetType().Assembly.Location };
             Logger = new ManualLogSource(meta.Name);
             Config = new ConfigFile(Path.Combine(Paths.ConfigPath, meta.GUID + ".cfg"), true, meta);
         }
 
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         public ManualLogSource Logger { get; }
     }

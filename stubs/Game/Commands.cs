@@ -23,6 +23,12 @@ namespace Game
             Player player = Player.m_localPlayer;
             try
             {
+                // At the menu, after a session ended, there is nothing to build on.
+                if (!Session.Running && (a[0] == "spawn" || a[0] == "sign" || a[0] == "ward"))
+                {
+                    Console.WriteLine("There is no world.");
+                    return;
+                }
                 switch (a[0])
                 {
                     case "spawn": Spawn(a[1], At(a, 2), player); break;
@@ -81,7 +87,7 @@ namespace Game
         // Dropped by the player: an item rests on the ground and is not auto-picked up straight back.
         static void Spawn(string prefab, Vector3 at, Player player)
         {
-            GameObject original = ZNetScene.instance != null ? ZNetScene.instance.GetPrefab(prefab) : null;
+            GameObject original = ZNetScene.instance.GetPrefab(prefab);
             if (original == null)
             {
                 Console.WriteLine("No prefab " + prefab + ".");

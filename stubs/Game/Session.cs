@@ -62,10 +62,15 @@ namespace Game
             s_loaded = true;
             Chainloader.Initialize(Path.GetFullPath(gameDir));
             string plugins = BepInEx.Paths.PluginPath;
-            // A new game folder (e.g. a client's own) gets the plugins the build put in the repo's one.
+            // Another game folder (e.g. a client's own) gets the plugins the build put in the repo's one,
+            // unless its own copy is newer.
             string built = FindBuiltPlugins();
-            if (Directory.GetFiles(plugins, "*.dll").Length == 0 && built != null)
-                foreach (string dll in Directory.GetFiles(built, "*.dll")) File.Copy(dll, Path.Combine(plugins, Path.GetFileName(dll)));
+            if (built != null && Path.GetFullPath(built) != Path.GetFullPath(plugins))
+                foreach (string dll in Directory.GetFiles(built, "*.dll"))
+                {
+                    string to = Path.Combine(plugins, Path.GetFileName(dll));
+                    if (File.GetLastWriteTimeUtc(dll) > File.GetLastWriteTimeUtc(to)) File.Copy(dll, to, true);
+                }
             Chainloader.Start();
         }
 
@@ -101,7 +106,7 @@ namespace Game
             instance.Update();
         }
 
-        // The network goes first, so the plugins see the session end while the world's objects are there.
+        // The player, then the network, so the plugins see the session end while the world's objects are there.
         public static void Stop()
         {
             if (instance == null) return;

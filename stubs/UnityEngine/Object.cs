@@ -40,15 +40,10 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object
         {
             var found = new List<T>();
-            foreach (GameObject go in Scene.Objects)
-                if (go is T t && go.activeInHierarchy) found.Add(t);
             foreach (Component c in Scene.Components)
                 if (c is T t && c.gameObject.activeInHierarchy) found.Add(t);
             return found.ToArray();
         }
-
-        public static GameObject Instantiate(GameObject original) =>
-            Instantiate(original, original.transform.position, original.transform.rotation);
 
         public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
@@ -162,8 +157,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type) => components.Find(type.IsInstanceOfType);
-
         public T[] GetComponentsInChildren<T>()
         {
             var found = new List<T>();
@@ -229,11 +222,7 @@ namespace UnityEngine
         public Quaternion rotation { get; set; } = Quaternion.identity;
         public Vector3 forward => rotation * Vector3.forward;
 
-        public Transform parent
-        {
-            get => parentField;
-            set => SetParent(value);
-        }
+        public Transform parent => parentField;
 
         public void SetParent(Transform p)
         {

@@ -30,10 +30,6 @@ namespace UnityEngine
 
     public class PhysicsMaterial : Object
     {
-        public PhysicsMaterial() : this("")
-        {
-        }
-
         public PhysicsMaterial(string name) => this.name = name;
 
         public float bounciness { get; set; }
@@ -45,15 +41,8 @@ namespace UnityEngine
 
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
         public bool isTrigger { get; set; }
         public PhysicsMaterial sharedMaterial { get; set; }
-
-        public PhysicsMaterial material
-        {
-            get => sharedMaterial;
-            set => sharedMaterial = value;
-        }
 
         public Rigidbody attachedRigidbody
         {
@@ -87,7 +76,7 @@ namespace UnityEngine
             foreach (Component c in Scene.Components)
             {
                 if (count == results.Length) break;
-                if (!(c is Collider col) || !col.enabled || !col.gameObject.activeInHierarchy) continue;
+                if (!(c is Collider col) || !col.gameObject.activeInHierarchy) continue;
                 if ((layerMask & (1 << col.gameObject.layer)) == 0) continue;
                 if (col.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 // Only spheres have a shape here; any other collider counts as a point.
@@ -138,7 +127,6 @@ namespace UnityEngine
         public float angularDamping { get; set; } = 0.05f;
         public float mass { get; set; } = 1f;
         public bool isKinematic { get; set; }
-        public bool useGravity { get; set; } = true;
         public CollisionDetectionMode collisionDetectionMode { get; set; }
 
         public Vector3 position
@@ -162,15 +150,14 @@ namespace UnityEngine
             PhysicsMaterial material = null;
             foreach (Collider c in GetComponentsInChildren<Collider>())
             {
-                if (!c.enabled || c.isTrigger || c.attachedRigidbody != this) continue;
+                if (c.isTrigger || c.attachedRigidbody != this) continue;
                 if (c is SphereCollider s) radius = Mathf.Max(radius, s.radius);
                 if (material is null) material = c.sharedMaterial;
             }
             float ground = Physics.groundHeight;
             // Deeper than this it fell through, as in a game engine, and nothing holds it up.
             bool above = position.y - radius > ground - 0.25f;
-            Vector3 v = _velocity;
-            if (useGravity) v += Physics.gravity * dt;
+            Vector3 v = _velocity + Physics.gravity * dt;
             v *= 1f / (1f + linearDamping * dt);
             Vector3 p = position + v * dt;
             if (above && p.y - radius <= ground)

@@ -25,8 +25,6 @@ public static class ZDOVars
 
 public struct ZDOID : IEquatable<ZDOID>
 {
-    public static readonly ZDOID None = default;
-
     public long UserID { get; }
     public uint ID { get; }
 
@@ -47,7 +45,7 @@ public struct ZDOID : IEquatable<ZDOID>
 public class ZDO
 {
     // The value types a ZDO holds; a value travels as its index here and the value.
-    static readonly Type[] s_types = { typeof(long), typeof(int), typeof(float), typeof(string), typeof(bool), typeof(Vector3) };
+    static readonly Type[] s_types = { typeof(long), typeof(string), typeof(bool) };
 
     public ZDOID m_uid;
     public uint DataRevision { get; private set; }
@@ -89,18 +87,13 @@ public class ZDO
     public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public void Set(int hash, long value) => Put(hash, value);
-    public void Set(int hash, int value) => Put(hash, value);
-    public void Set(int hash, float value) => Put(hash, value);
     public void Set(int hash, string value) => Put(hash, value ?? "");
     public void Set(int hash, bool value) => Put(hash, value);
-    public void Set(int hash, Vector3 value) => Put(hash, value);
 
     public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
-    public float GetFloat(int hash, float defaultValue = 0f) => Get(hash, defaultValue);
     public string GetString(int hash, string defaultValue = "") => Get(hash, defaultValue);
     public bool GetBool(int hash, bool defaultValue = false) => Get(hash, defaultValue);
-    public Vector3 GetVector3(int hash, Vector3 defaultValue) => Get(hash, defaultValue);
 
     T Get<T>(int hash, T defaultValue) => m_data.TryGetValue(hash, out object v) && v is T t ? t : defaultValue;
 

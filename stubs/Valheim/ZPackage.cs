@@ -55,7 +55,6 @@ public class ZPackage
     }
 
     public byte[] GetArray() => m_stream.ToArray();
-    public int Size() => (int)m_stream.Length;
     public void SetPos(int pos) => m_stream.Position = pos;
 
     // RPC parameters go in by their runtime type and come out by the handler's parameter type.
@@ -67,13 +66,8 @@ public class ZPackage
             case long v: Write(v); break;
             case bool v: Write(v); break;
             case string v: Write(v); break;
-            case float v: Write(v); break;
-            case double v: Write(v); break;
-            case Vector3 v: Write(v); break;
-            case Quaternion v: Write(v); break;
             case ZDOID v: Write(v); break;
             case ZPackage v: Write(v); break;
-            case byte[] v: Write(v); break;
             default: throw new ArgumentException("ZPackage cannot carry " + (o?.GetType().Name ?? "null"));
         }
     }
@@ -84,13 +78,8 @@ public class ZPackage
         if (t == typeof(long)) return ReadLong();
         if (t == typeof(bool)) return ReadBool();
         if (t == typeof(string)) return ReadString();
-        if (t == typeof(float)) return ReadSingle();
-        if (t == typeof(double)) return ReadDouble();
-        if (t == typeof(Vector3)) return ReadVector3();
-        if (t == typeof(Quaternion)) return ReadQuaternion();
         if (t == typeof(ZDOID)) return ReadZDOID();
         if (t == typeof(ZPackage)) return ReadPackage();
-        if (t == typeof(byte[])) return ReadByteArray();
         throw new ArgumentException("ZPackage cannot carry " + t.Name);
     }
 }

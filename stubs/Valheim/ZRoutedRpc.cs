@@ -16,15 +16,7 @@ public class ZRoutedRpc
         instance = this;
     }
 
-    public void Register(string name, Action<long> f) => Add(name, f);
-    public void Register<T1>(string name, Action<long, T1> f) => Add(name, f);
-    public void Register<T1, T2>(string name, Action<long, T1, T2> f) => Add(name, f);
-    public void Register<T1, T2, T3>(string name, Action<long, T1, T2, T3> f) => Add(name, f);
-    public void Register<T1, T2, T3, T4>(string name, Action<long, T1, T2, T3, T4> f) => Add(name, f);
-    public void Register<T1, T2, T3, T4, T5>(string name, Action<long, T1, T2, T3, T4, T5> f) => Add(name, f);
-    public void Register<T1, T2, T3, T4, T5, T6>(string name, Action<long, T1, T2, T3, T4, T5, T6> f) => Add(name, f);
-
-    void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T>(string name, Action<long, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void InvokeRoutedRPC(long targetPeerID, string methodName, params object[] parameters)
     {

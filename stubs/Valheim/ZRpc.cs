@@ -100,12 +100,7 @@ public class ZRpc
 
     public ISocket GetSocket() => m_socket;
 
-    public void Register(string name, Action<ZRpc> f) => Add(name, f);
-    public void Register<T>(string name, Action<ZRpc, T> f) => Add(name, f);
-    public void Register<T1, T2>(string name, Action<ZRpc, T1, T2> f) => Add(name, f);
-    public void Register<T1, T2, T3>(string name, Action<ZRpc, T1, T2, T3> f) => Add(name, f);
-
-    void Add(string name, Delegate f) => m_functions[name.GetStableHashCode()] = f;
+    public void Register<T>(string name, Action<ZRpc, T> f) => m_functions[name.GetStableHashCode()] = f;
 
     public void Invoke(string method, params object[] parameters)
     {
