@@ -22,8 +22,7 @@ namespace PeldeBex.Core
 
         public static bool IsValidated(ZRpc rpc)
         {
-            return rpc != null && _mod != null && _versions.TryGetValue(rpc, out string theirs)
-                && HandshakeRules.Validates(theirs, _mod.Version);
+            return _versions.TryGetValue(rpc, out string theirs) && HandshakeRules.Validates(theirs, _mod.Version);
         }
 
         public static void Init(ModInfo mod, SyncedConfig config, bool optional)
@@ -38,7 +37,7 @@ namespace PeldeBex.Core
         static void RPC_Version(ZRpc rpc, string theirs)
         {
             _versions[rpc] = theirs;
-            if (!ZNet.instance.IsServer()) { ClientDecides(theirs); return; }
+            if (!IsServer()) { ClientDecides(theirs); return; }
             JoinOutcome outcome = HandshakeRules.Decide(_optional, HandshakeRules.Validates(theirs, _mod.Version));
             Log.Info($"{Who(rpc)} runs {_mod.Name} {theirs}, this server {_mod.Version}: {outcome}.");
             if (HandshakeRules.SendsConfig(outcome)) _config.SendTo(rpc);
@@ -81,7 +80,7 @@ namespace PeldeBex.Core
             _config.UnlockAll();
         }
 
-        static bool IsServer() => ZNet.instance != null && ZNet.instance.IsServer();
+        static bool IsServer() => ZNet.instance.IsServer();
 
         static string Who(ZRpc rpc) => rpc.GetSocket().GetHostName();
 
