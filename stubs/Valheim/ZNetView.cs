@@ -31,11 +31,6 @@ public class ZNetView : MonoBehaviour
     public bool IsValid() => m_zdo != null;
     public bool IsOwner() => m_zdo != null && m_zdo.IsOwner();
 
-    public void ClaimOwnership()
-    {
-        if (m_zdo != null && !m_zdo.IsOwner() && ZNet.instance != null) m_zdo.SetOwner(ZNet.instance.GetUID());
-    }
-
     // Removes the object from the world on every peer.
     public void Destroy()
     {
