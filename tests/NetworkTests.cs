@@ -117,6 +117,25 @@ namespace Knattleikr.Tests
             Assert.DoesNotContain($"{Plugin.Version} loaded.", log);
         }
 
+        // As after a game update, the Sign hook in a copy of the plugin names a method the game lacks:
+        // "the ball game" is rolled back and told, and kicking keeps its own ZDO keys.
+        [Fact]
+        public void KickingKeepsItsKeysWhenTheBallGameCouldNotBePatched()
+        {
+            byte[] dll = File.ReadAllBytes(typeof(Plugin).Assembly.Location);
+            int sign = dll.AsSpan().IndexOf("Sign, "u8);
+            "Awoke"u8.CopyTo(dll.AsSpan(sign + dll.AsSpan(sign).IndexOf("Awake"u8)));
+            string plugins = Path.Combine(_root, "solo", "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            File.WriteAllBytes(Path.Combine(plugins, "Knattleikr.dll"), dll);
+
+            Peer solo = Start("solo", "--solo --world W");
+            solo.Say("wait 6", "spawn TrophyDeer 0 1", "attack secondary", "wait 2");
+            solo.Expect("[TopLeft] Knattleikr could not patch the game, so the ball game is off");
+            solo.Ask("look", line => line.Contains("peldebex.knattleikr.InPlayUntil=in ")
+                && line.Contains("peldebex.knattleikr.LastKicker=\"Player\""));
+        }
+
         [Fact]
         public void Job2ClientRequestsAreAnsweredByTheServerAndReachEveryClient()
         {

@@ -9,7 +9,10 @@ namespace PeldeBex.Knattleikr
     {
         private static int _itemMask;
         public const float KickNudgeHoldSeconds = 1f;
-        private static int _inPlayHash, _kickerHash;
+        // Hashed once for every ZDO read and write of the in-play time and kicker; kicking needs
+        // them whether or not the group that resets the session could be patched.
+        private static readonly int _inPlayHash = Plugin.Mod.ZdoKey("InPlayUntil").GetStableHashCode();
+        private static readonly int _kickerHash = Plugin.Mod.ZdoKey("LastKicker").GetStableHashCode();
         private static float _nextTick, _nextFault;
         private static PhysicsMaterial _ballMaterial;
         public const float BallDamping = 0.1f;
@@ -159,10 +162,6 @@ namespace PeldeBex.Knattleikr
             KickSentAt.Clear();
             BallPhysics.Clear();
             HeldOff.Clear();
-            // The keys are hashed once per reset and used for every ZDO read and write of the
-            // in-play time and kicker.
-            _inPlayHash = Plugin.Mod.ZdoKey("InPlayUntil").GetStableHashCode();
-            _kickerHash = Plugin.Mod.ZdoKey("LastKicker").GetStableHashCode();
         }
 
         private static int ItemMask
