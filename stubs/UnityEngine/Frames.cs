@@ -80,7 +80,7 @@ namespace UnityEngine
             while (_clock < end - 1e-6) Step(deltaTime);
         }
 
-        private static bool Live(MonoBehaviour b) => b != null && b.enabled && b.gameObject.activeInHierarchy;
+        private static bool Live(MonoBehaviour b) => b != null && b.gameObject.activeInHierarchy;
 
         internal static Coroutine StartCoroutine(MonoBehaviour owner, IEnumerator routine)
         {

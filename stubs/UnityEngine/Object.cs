@@ -25,7 +25,6 @@ namespace UnityEngine
         }
 
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => o != null;
         public override bool Equals(object other) => (other is null || other is Object) && this == (Object)other;
         public override int GetHashCode() => id;
 
@@ -34,7 +33,6 @@ namespace UnityEngine
             if (o is null || o.dying || o.destroyed) return;
             if (o is GameObject go) Scene.Kill(go);
             else if (o is Component c && !(c is Transform)) Scene.Kill(new[] { c });
-            else if (!(o is Component)) o.destroyed = true;
         }
 
         public static T[] FindObjectsOfType<T>() where T : Object
@@ -77,7 +75,7 @@ namespace UnityEngine
         }
 
         // Unity copies serialized data: references into the hierarchy move to the clone,
-        // lists, arrays and [Serializable] classes are copied, anything else is shared.
+        // lists and [Serializable] classes are copied, anything else is shared.
         private static void Remap(object clone, Dictionary<Object, Object> map, int depth)
         {
             for (Type t = clone.GetType(); t != null; t = t.BaseType)
@@ -90,13 +88,6 @@ namespace UnityEngine
             if (value is Object o) return map.TryGetValue(o, out Object c) ? c : o;
             if (value is null || value is string || value is Delegate || depth > 10) return value;
             Type type = value.GetType();
-            if (value is Array a && a.Rank == 1)
-            {
-                var copy = (Array)a.Clone();
-                if (!type.GetElementType().IsPrimitive)
-                    for (int i = 0; i < a.Length; i++) copy.SetValue(Copy(a.GetValue(i), map, depth + 1), i);
-                return copy;
-            }
             if (type.IsGenericType && type.GetGenericTypeDefinition() == typeof(List<>))
             {
                 var copy = (IList)Activator.CreateInstance(type);
@@ -133,12 +124,7 @@ namespace UnityEngine
         public bool activeSelf { get; private set; } = true;
         internal bool activeInHierarchy => activeSelf && (transform.parent is null || transform.parent.gameObject.activeInHierarchy);
 
-        // Behaviours of an inactive object wake when it is first activated, as in Unity.
-        public void SetActive(bool value)
-        {
-            activeSelf = value;
-            if (value) AwakeAll();
-        }
+        public void SetActive(bool value) => activeSelf = value;
 
         public T AddComponent<T>() where T : Component => (T)AddComponent(typeof(T));
 
@@ -200,12 +186,7 @@ namespace UnityEngine
         public T[] GetComponentsInChildren<T>() => gameObject.GetComponentsInChildren<T>();
     }
 
-    public class Behaviour : Component
-    {
-        public bool enabled { get; set; } = true;
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
         internal bool awoken, started;
 

@@ -3,18 +3,18 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    // Discrete is the mode a body starts with.
+    public enum CollisionDetectionMode { Discrete, ContinuousDynamic }
 
     public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
 
-
-    public enum PhysicsMaterialCombine { Average, Minimum, Multiply, Maximum }
+    public enum PhysicsMaterialCombine { Average, Maximum }
 
     public static class LayerMask
     {
         private static readonly Dictionary<string, int> Layers = new Dictionary<string, int>
         {
-            ["Default"] = 0, ["character"] = 9, ["piece"] = 10, ["terrain"] = 11, ["item"] = 12, ["static_solid"] = 15,
+            ["Default"] = 0, ["character"] = 9, ["piece"] = 10, ["item"] = 12,
         };
 
         public static int NameToLayer(string name) => Layers.TryGetValue(name, out int layer) ? layer : -1;
@@ -61,13 +61,12 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         public float radius { get; set; } = 0.5f;
-        public Vector3 center { get; set; }
     }
 
     public static class Physics
     {
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -20f, 0f);
-        public static float groundHeight { get; set; }
+        public static Vector3 gravity { get; } = new Vector3(0f, -20f, 0f);
+        public static float groundHeight { get; }
 
         public static int OverlapSphereNonAlloc(Vector3 center, float radius, Collider[] results, int layerMask,
             QueryTriggerInteraction queryTriggerInteraction)
@@ -81,8 +80,7 @@ namespace UnityEngine
                 if (col.isTrigger && queryTriggerInteraction == QueryTriggerInteraction.Ignore) continue;
                 // Only spheres have a shape here; any other collider counts as a point.
                 var sphere = col as SphereCollider;
-                Vector3 at = col.transform.position + (sphere is null ? Vector3.zero : col.transform.rotation * sphere.center);
-                if (Vector3.Distance(at, center) <= radius + (sphere is null ? 0f : sphere.radius)) results[count++] = col;
+                if (Vector3.Distance(col.transform.position, center) <= radius + (sphere is null ? 0f : sphere.radius)) results[count++] = col;
             }
             return count;
         }
@@ -93,16 +91,8 @@ namespace UnityEngine
                 if (c is Rigidbody body && body.gameObject.activeInHierarchy) body.Simulate(dt);
         }
 
-        internal static float Combine(float a, float b, PhysicsMaterialCombine how)
-        {
-            switch (how)
-            {
-                case PhysicsMaterialCombine.Minimum: return Mathf.Min(a, b);
-                case PhysicsMaterialCombine.Multiply: return a * b;
-                case PhysicsMaterialCombine.Maximum: return Mathf.Max(a, b);
-                default: return (a + b) * 0.5f;
-            }
-        }
+        internal static float Combine(float a, float b, PhysicsMaterialCombine how) =>
+            how == PhysicsMaterialCombine.Maximum ? Mathf.Max(a, b) : (a + b) * 0.5f;
     }
 
     public class Rigidbody : Component
@@ -140,7 +130,7 @@ namespace UnityEngine
         public void Sleep()
         {
             _sleeping = true;
-            _velocity = angularVelocity = Vector3.zero;
+            _velocity = Vector3.zero;
         }
 
         internal void Simulate(float dt)
@@ -183,9 +173,6 @@ namespace UnityEngine
             }
             position = p;
             _velocity = v;
-            Vector3 w = angularVelocity * (1f / (1f + angularDamping * dt));
-            angularVelocity = w;
-            if (w.sqrMagnitude > 0f) transform.rotation = Quaternion.AngleAxis(w.magnitude * dt * Mathf.Rad2Deg, w) * transform.rotation;
         }
     }
 }
