@@ -59,8 +59,8 @@ namespace BepInEx.Bootstrap
             var go = new GameObject("BepInEx_Manager");
             try
             {
-                var plugin = (BaseUnityPlugin)go.AddComponent(type);
-                PluginInfos[meta.GUID] = new PluginInfo { Metadata = meta, Instance = plugin };
+                go.AddComponent(type);
+                PluginInfos[meta.GUID] = new PluginInfo();
             }
             catch (Exception e)
             {

@@ -20,18 +20,19 @@ namespace BepInEx.Configuration
         // Set while values come from the file, so they are not written straight back.
         bool _loading;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) { Reload(); }
-            else if (saveOnInit) { Save(); }
+            else { Save(); }
         }
 
         public string ConfigFilePath { get; }
-        public bool SaveOnConfigSet { get; set; } = true;
+        // Read by the mod; the stand-in always saves on a set.
+        public bool SaveOnConfigSet => true;
 
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
+        public event EventHandler SettingChanged;
 
         public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description)
             => Bind(section, key, defaultValue, new ConfigDescription(description));
@@ -45,7 +46,7 @@ namespace BepInEx.Configuration
                 _orphans.Remove((section, key));
                 Load(entry, text);
             }
-            if (SaveOnConfigSet) { Save(); }
+            Save();
             return entry;
         }
 
@@ -93,10 +94,10 @@ namespace BepInEx.Configuration
             File.WriteAllText(ConfigFilePath, text.ToString());
         }
 
-        internal void OnSettingChanged(ConfigEntryBase entry)
+        internal void OnSettingChanged()
         {
-            SettingChanged?.Invoke(this, new SettingChangedEventArgs(entry));
-            if (SaveOnConfigSet && !_loading) { Save(); }
+            SettingChanged?.Invoke(this, EventArgs.Empty);
+            if (!_loading) { Save(); }
         }
 
         ConfigEntryBase Find(string section, string key)
@@ -166,7 +167,7 @@ namespace BepInEx.Configuration
                 T clamped = (T)ClampValue(value);
                 if (Equals(clamped, _value)) { return; }
                 _value = clamped;
-                ConfigFile.OnSettingChanged(this);
+                ConfigFile.OnSettingChanged();
             }
         }
 
@@ -227,12 +228,5 @@ namespace BepInEx.Configuration
 
         public override string ToDescriptionString()
             => string.Format(CultureInfo.InvariantCulture, "# Acceptable value range: From {0} to {1}", MinValue, MaxValue);
-    }
-
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-
-        public ConfigEntryBase ChangedSetting { get; }
     }
 }

@@ -9,7 +9,7 @@ public class Character : MonoBehaviour
     public Rigidbody m_body;
     float m_runSpeed, m_runLeft;
 
-    protected virtual void Awake() => m_body = GetComponent<Rigidbody>();
+    void Awake() => m_body = GetComponent<Rigidbody>();
 
     public Vector3 GetVelocity() => m_body != null ? m_body.linearVelocity : Vector3.zero;
 
@@ -62,7 +62,6 @@ public class Humanoid : Character
 public class Player : Humanoid
 {
     public static Player m_localPlayer;
-    public static List<Player> s_players = new List<Player>();
     public float m_autoPickupRange = 2f;
     public long m_playerID;
     public string m_playerName = "";
@@ -70,15 +69,8 @@ public class Player : Humanoid
     // dropped item does not come straight back.
     public readonly List<ItemDrop> m_dropped = new List<ItemDrop>();
 
-    protected override void Awake()
-    {
-        base.Awake();
-        s_players.Add(this);
-    }
-
     void OnDestroy()
     {
-        s_players.Remove(this);
         if (m_localPlayer == this) m_localPlayer = null;
     }
 

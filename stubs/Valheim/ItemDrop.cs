@@ -28,7 +28,7 @@ public class ItemDrop : MonoBehaviour
     public void Pickup(Humanoid character)
     {
         if (!CanPickup()) return;
-        if (character is Player player) player.Message(MessageHud.MessageType.TopLeft, "You picked up " + m_itemData.m_shared.m_name, m_itemData.m_stack);
+        if (character is Player player) player.Message(MessageHud.MessageType.TopLeft, "You picked up " + m_itemData.m_shared.m_name);
         m_nview.Destroy();
     }
 
@@ -36,13 +36,8 @@ public class ItemDrop : MonoBehaviour
     public class ItemData
     {
         public SharedData m_shared = new SharedData();
-        public int m_stack = 1;
 
-        public enum ItemType
-        {
-            None, Material, Consumable, OneHandedWeapon, Bow, Shield, Helmet, Chest, Ammo, Customization, Legs, Hands,
-            Trophy, TwoHandedWeapon, Torch, Misc, Shoulder, Utility, Tool
-        }
+        public enum ItemType { Material, OneHandedWeapon, Trophy }
 
         // What every item of a kind has in common; the attack fields are its melee swing.
         [Serializable]

@@ -12,6 +12,6 @@ public class MessageHud : MonoBehaviour
 
     public void ShowMessage(MessageType type, string text, int amount = 0, Sprite icon = null)
     {
-        Console.WriteLine("[" + type + "] " + Localization.instance.Localize(text) + (amount > 1 ? " x" + amount : ""));
+        Console.WriteLine("[" + type + "] " + Localization.instance.Localize(text));
     }
 }

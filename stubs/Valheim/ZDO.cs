@@ -1,4 +1,4 @@
-// Stand-in for Valheim's ZDOs: each networked object's shared data, owner and transform, kept in step between peers.
+// Stand-in for Valheim's ZDOs: each networked object's shared data, owner and position, kept in step between peers.
 using System;
 using System.Collections.Generic;
 using UnityEngine;
@@ -54,13 +54,11 @@ public class ZDO
     long m_owner;
     int m_prefab;
     Vector3 m_position;
-    Quaternion m_rotation = Quaternion.identity;
     public Dictionary<int, object> m_data = new Dictionary<int, object>();
     // What this peer last sent, so ZDOMan sends a ZDO only when something changed.
     bool m_sent;
     uint m_sentData, m_sentOwner;
     Vector3 m_sentPosition;
-    Quaternion m_sentRotation;
 
     public ZDO(ZDOID uid, Vector3 position, int prefab, long owner)
     {
@@ -83,8 +81,6 @@ public class ZDO
     public int GetPrefab() => m_prefab;
     public Vector3 GetPosition() => m_position;
     public void SetPosition(Vector3 pos) => m_position = pos;
-    public Quaternion GetRotation() => m_rotation;
-    public void SetRotation(Quaternion rot) => m_rotation = rot;
 
     public void Set(int hash, long value) => Put(hash, value);
     public void Set(int hash, string value) => Put(hash, value ?? "");
@@ -105,7 +101,7 @@ public class ZDO
     }
 
     internal bool Changed() => !m_sent || DataRevision != m_sentData || OwnerRevision != m_sentOwner
-        || !m_position.Equals(m_sentPosition) || !m_rotation.Equals(m_sentRotation);
+        || !m_position.Equals(m_sentPosition);
 
     internal void MarkSent()
     {
@@ -113,7 +109,6 @@ public class ZDO
         m_sentData = DataRevision;
         m_sentOwner = OwnerRevision;
         m_sentPosition = m_position;
-        m_sentRotation = m_rotation;
     }
 
     internal void Write(ZPackage pkg)
@@ -124,7 +119,6 @@ public class ZDO
         pkg.Write((int)DataRevision);
         pkg.Write(m_prefab);
         pkg.Write(m_position);
-        pkg.Write(m_rotation);
         pkg.Write(m_data.Count);
         foreach (KeyValuePair<int, object> kv in m_data)
         {
@@ -142,8 +136,7 @@ public class ZDO
             OwnerRevision = (uint)pkg.ReadInt(),
             DataRevision = (uint)pkg.ReadInt(),
             m_prefab = pkg.ReadInt(),
-            m_position = pkg.ReadVector3(),
-            m_rotation = pkg.ReadQuaternion()
+            m_position = pkg.ReadVector3()
         };
         int count = pkg.ReadInt();
         for (int i = 0; i < count; i++)
@@ -162,7 +155,6 @@ public class ZDO
         DataRevision = other.DataRevision;
         m_prefab = other.m_prefab;
         m_position = other.m_position;
-        m_rotation = other.m_rotation;
         m_data = other.m_data;
     }
 }

@@ -14,7 +14,7 @@ public class World
 
 public class ZNet : MonoBehaviour
 {
-    public enum ConnectionStatus { None, Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed, ErrorPassword, ErrorAlreadyConnected, ErrorBanned, ErrorFull }
+    public enum ConnectionStatus { Connecting, Connected, ErrorVersion, ErrorDisconnected, ErrorConnectFailed }
 
     public static ZNet instance;
     // Host names that IsAdmin accepts, from the game's settings.

@@ -87,7 +87,7 @@ public class ZNetScene : MonoBehaviour
         GameObject prefab = GetPrefab(zdo.GetPrefab());
         if (prefab == null || prefab.GetComponent<ZNetView>() == null || FindInstance(zdo.m_uid) != null) return;
         ZNetView.s_initZDO = zdo;
-        Sync(Instantiate(prefab, zdo.GetPosition(), zdo.GetRotation()).GetComponent<ZNetView>());
+        Sync(Instantiate(prefab, zdo.GetPosition(), Quaternion.identity).GetComponent<ZNetView>());
     }
 
     public void OnZDOUpdated(ZDO zdo)
@@ -114,16 +114,8 @@ public class ZNetScene : MonoBehaviour
         bool owner = zdo.IsOwner();
         Rigidbody body = view.GetComponent<Rigidbody>();
         if (body != null) body.isKinematic = !owner;
-        if (owner)
-        {
-            zdo.SetPosition(view.transform.position);
-            zdo.SetRotation(view.transform.rotation);
-        }
-        else
-        {
-            view.transform.position = zdo.GetPosition();
-            view.transform.rotation = zdo.GetRotation();
-        }
+        if (owner) zdo.SetPosition(view.transform.position);
+        else view.transform.position = zdo.GetPosition();
     }
 }
 

@@ -13,10 +13,7 @@ public class ZNetView : MonoBehaviour
         s_initZDO = null;
         // Outside a session there is no ZDOMan and the object stays local (not valid).
         if (m_zdo == null && ZDOMan.instance != null)
-        {
             m_zdo = ZDOMan.instance.CreateNewZDO(transform.position, GetPrefabName().GetStableHashCode());
-            m_zdo.SetRotation(transform.rotation);
-        }
         if (m_zdo != null && ZNetScene.instance != null) ZNetScene.instance.AddInstance(m_zdo, this);
     }
 

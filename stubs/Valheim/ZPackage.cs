@@ -28,7 +28,6 @@ public class ZPackage
     public void Write(float data) => m_writer.Write(data);
     public void Write(double data) => m_writer.Write(data);
     public void Write(Vector3 v) { Write(v.x); Write(v.y); Write(v.z); }
-    public void Write(Quaternion q) { Write(q.x); Write(q.y); Write(q.z); Write(q.w); }
     public void Write(ZDOID id) { Write(id.UserID); m_writer.Write(id.ID); }
     public void Write(ZPackage pkg) => Write(pkg.GetArray());
     public void Write(byte[] data) { Write(data.Length); m_writer.Write(data); }
@@ -41,7 +40,6 @@ public class ZPackage
     public float ReadSingle() => m_reader.ReadSingle();
     public double ReadDouble() => m_reader.ReadDouble();
     public Vector3 ReadVector3() => new Vector3(ReadSingle(), ReadSingle(), ReadSingle());
-    public Quaternion ReadQuaternion() => new Quaternion(ReadSingle(), ReadSingle(), ReadSingle(), ReadSingle());
     public ZDOID ReadZDOID() => new ZDOID(ReadLong(), m_reader.ReadUInt32());
     public ZPackage ReadPackage() => new ZPackage(ReadByteArray());
 
