@@ -64,11 +64,14 @@ namespace Knattleikr.Tests
             Plugin.Cfg.KickAnyItem.Entry.Value = true;
             Assert.NotEqual(Vector3.zero, Hit("Wood", "attack secondary"));
 
-            // The ward command builds the player's own ward; another builder's blocks the kick.
+            // The ward command builds the player's own ward; another builder's blocks the kick until
+            // it permits the player.
             TestGame.Run("ward 0 0");
             Assert.NotEqual(Vector3.zero, Hit("TrophyDeer", "attack secondary"));
             PrivateArea.m_allAreas[0].m_piece.SetCreator(42);
             Assert.Equal(Vector3.zero, Hit("TrophyDeer", "attack secondary"));
+            TestGame.Run("permit 0 0");
+            Assert.NotEqual(Vector3.zero, Hit("TrophyDeer", "attack secondary"));
         }
 
         [Fact]

@@ -8,7 +8,7 @@ namespace Game
 {
     public static class Commands
     {
-        const string Help = "commands: spawn PREFAB X Z, sign X Z TEXT, ward X Z, goto X Z, face X Z, run SPEED SECONDS, "
+        const string Help = "commands: spawn PREFAB X Z, sign X Z TEXT, ward X Z, permit X Z, goto X Z, face X Z, run SPEED SECONDS, "
             + "attack [secondary], equip NAME WEIGHT, unequip, use, wait SECONDS, look, settings [KEY [VALUE SCOPE]], quit";
 
         // How `wait` lets game time pass: unpaced frames (tests); the console sets a paced wait.
@@ -70,6 +70,7 @@ namespace Game
                     break;
                 case "unequip": player.m_rightItem = null; break;
                 case "use": Use(player); break;
+                case "permit": Permit(At(a, 1), player); break;
                 default: Console.WriteLine("Unknown command; " + Help); break;
             }
         }
@@ -104,6 +105,18 @@ namespace Game
             GameObject go = ZNetScene.instance.Spawn(prefab, at, Quaternion.identity);
             go.GetComponent<Piece>().SetCreator(player != null ? player.GetPlayerID() : 0L);
             return go;
+        }
+
+        // The ward built at the point lets the player in.
+        static void Permit(Vector3 at, Player player)
+        {
+            foreach (PrivateArea ward in PrivateArea.m_allAreas)
+            {
+                if (Vector3.Distance(ward.transform.position, at) > 0.5f) continue;
+                ward.AddPermitted(player.GetPlayerID());
+                return;
+            }
+            Console.WriteLine("No ward there.");
         }
 
         // Picks up the nearest item within 3 m, whatever its auto-pickup.

@@ -44,4 +44,14 @@ public class PrivateArea : MonoBehaviour
             if (zdo.GetLong(("pu_id" + i).GetStableHashCode()) == playerID) return true;
         return false;
     }
+
+    // Letting a player in takes the ward over, so its longer list wins on every peer.
+    public void AddPermitted(long playerID)
+    {
+        ZDO zdo = m_nview.GetZDO();
+        zdo.SetOwner(ZNet.instance.GetUID());
+        int count = zdo.GetInt(s_permitted);
+        zdo.Set(("pu_id" + count).GetStableHashCode(), playerID);
+        zdo.Set(s_permitted, count + 1);
+    }
 }

@@ -45,7 +45,7 @@ public struct ZDOID : IEquatable<ZDOID>
 public class ZDO
 {
     // The value types a ZDO holds; a value travels as its index here and the value.
-    static readonly Type[] s_types = { typeof(long), typeof(string), typeof(bool) };
+    static readonly Type[] s_types = { typeof(long), typeof(string), typeof(bool), typeof(int) };
 
     public ZDOID m_uid;
     public uint DataRevision { get; private set; }
@@ -85,6 +85,7 @@ public class ZDO
     public void Set(int hash, long value) => Put(hash, value);
     public void Set(int hash, string value) => Put(hash, value ?? "");
     public void Set(int hash, bool value) => Put(hash, value);
+    public void Set(int hash, int value) => Put(hash, value);
 
     public long GetLong(int hash, long defaultValue = 0) => Get(hash, defaultValue);
     public int GetInt(int hash, int defaultValue = 0) => Get(hash, defaultValue);
