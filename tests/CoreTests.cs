@@ -21,10 +21,6 @@ namespace Knattleikr.Tests
         static Dictionary<string, Delegate> Table() =>
             AppDomain.CurrentDomain.GetData("PeldeBex.ConfigApi/peldebex.knattleikr") as Dictionary<string, Delegate>;
 
-        static T Call<T>(string name) => ((Func<T>)Table()[name])();
-
-        static string[] Ask(string name, string key) => ((Func<string, string[]>)Table()[name])(key);
-
         static bool Request(string key, string value, string scope) =>
             ((Func<string, string, string, bool>)Table()[nameof(Request)])(key, value, scope);
 
@@ -100,26 +96,6 @@ namespace Knattleikr.Tests
             Assert.Equal(60, c.InPlaySecondsValue);
         }
 
-        [Fact]
-        public void ConfigFileEditedOnDiskIsReloaded()
-        {
-            TestGame.Host("Pitch");
-            string text = File.ReadAllText(TestGame.ConfigPath);
-            Assert.Contains("InPlaySeconds = 60", text);
-            File.WriteAllText(TestGame.ConfigPath, text.Replace("InPlaySeconds = 60", "InPlaySeconds = 45"));
-            // The watcher's event comes on its own thread in real time; the reload waits in game time.
-            Thread.Sleep(200);
-            Frames.Run(0.3f);
-            Assert.Equal(60, Plugin.Cfg.InPlaySecondsValue);
-            for (int i = 0; i < 150 && Plugin.Cfg.InPlaySecondsValue != 45; i++)
-            {
-                Thread.Sleep(20);
-                Frames.Run(0.1f);
-            }
-            Assert.Equal(45, Plugin.Cfg.InPlaySecondsValue);
-            Assert.Equal("45", Ask("Values", "Ball.InPlaySeconds")[3]);
-        }
-
         // A group whose second class targets a method the game lacks, as after a game update.
         [HarmonyPatch(typeof(ZoneSystem), "GetGroundHeight")]
         static class GroundPatch
@@ -157,62 +133,24 @@ namespace Knattleikr.Tests
             }
         }
 
-        [Fact]
-        public void SettingsTableAnswersEachEntry()
-        {
-            TestGame.Host("Pitch");
-            Assert.Equal(1, Call<int>("ApiVersion"));
-            Assert.Equal(("peldebex.knattleikr", "PeldeBex Knattleikr", "1.0.0", "host", "Pitch"),
-                (Call<string>("Guid"), Call<string>("Name"), Call<string>("ModVersion"), Call<string>("Role"), Call<string>("World")));
-            Assert.Equal((true, false, true), (Call<bool>("Active"), Call<bool>("Connected"), Call<bool>("CanChangeServer")));
-            Assert.Equal(new[] { "Ball.Enabled", "Ball.KickAnyItem", "Ball.InPlaySeconds", "Ball.Power", "Goal.Radius", "Goal.PitchRange" },
-                Call<string[]>("Keys"));
-            string[] d = Ask("Describe", "Ball.InPlaySeconds");
-            Assert.Equal(new[] { "Int32", "60", "Acceptable value range: From 10 to 600", "10", "600" }, new[] { d[0], d[1], d[3], d[4], d[5] });
-            Assert.Empty(Ask("Options", "Ball.Enabled"));
-            Assert.Null(Ask("Options", "Ball.Nope"));
-            Assert.Equal(new[] { "60", "60", null, "60", "Server" }, Ask("Values", "Ball.InPlaySeconds"));
-            int changed = 0, counter = Call<int>("ChangeCounter");
-            ((Action<Action>)Table()["OnChanged"])(() => changed++);
-            Request("Ball.InPlaySeconds", "90", "World");
-            Frames.Run(0.1f);
-            Assert.Equal(new[] { "60", "60", "90", "90", "World" }, Ask("Values", "Ball.InPlaySeconds"));
-            Assert.Equal(new[] { "Ball.InPlaySeconds", "World", "ok", "Saved for this world" }, Call<string[]>("LastResult")[1..]);
-            Assert.True(changed > 0 && Call<int>("ChangeCounter") > counter);
-        }
-
         // The reason refused, "" when accepted.
         static string Why(SetRequestFacts f) => SetRequestRules.Decide(f).Reason;
 
+        // What the refusals of the jobs do not show: the peer is checked before its rights, the rate
+        // before the rights, ClearWorld takes no value but needs a world, and Server needs none.
         [Fact]
-        public void SetRequestRulesAnswerTheFirstFailingCheck()
+        public void SetRequestRulesCheckThePeerFirstAndAWorldOnlyWhereNeeded()
         {
-            // All checks failing: each one passed reveals the next, in order.
-            var f = new SetRequestFacts { RateLimited = true, Key = "A.B" };
+            var f = new SetRequestFacts { RateLimited = true };
             Assert.Equal(SetRequestRules.NotValidated, Why(f));
             f.HandshakeValidated = true;
             Assert.Equal(SetRequestRules.RateLimited, Why(f));
-            f.RateLimited = false;
-            Assert.Equal(SetRequestRules.NotAdmin, Why(f));
-            f.IsHostOrAdmin = true;
-            Assert.Equal(SetRequestRules.BadScope, Why(f));
-            f.ScopeKnown = true;
-            Assert.Equal(SetRequestRules.UnknownKey("A.B"), Why(f));
-            f.KeyKnown = true;
-            Assert.Equal(SetRequestRules.BadValueText, Why(f));
-            f.ValueTextSafe = true;
+            f = new SetRequestFacts { HandshakeValidated = true, IsHostOrAdmin = true, ScopeKnown = true, KeyKnown = true, Scope = SetScope.ClearWorld };
             Assert.Equal(SetRequestRules.NoWorld, Why(f));
             f.WorldLoaded = true;
-            Assert.Equal("the value is not valid for this setting.", Why(f));
-            f.ValueError = "too big.";
-            Assert.Equal("too big.", Why(f));
-            // ClearWorld has no value to check; Server needs no world.
-            f.Scope = SetScope.ClearWorld;
-            f.ValueTextSafe = false;
             Assert.Equal("", Why(f));
-            f.WorldLoaded = false;
-            Assert.Equal(SetRequestRules.NoWorld, Why(f));
             f.Scope = SetScope.Server;
+            f.WorldLoaded = false;
             f.ValueTextSafe = f.ValueAccepted = true;
             Assert.Equal("", Why(f));
         }
@@ -234,68 +172,36 @@ namespace Knattleikr.Tests
             Assert.True(limiter.TryTake(2, 100));
         }
 
+        // The world file is looked at once a second, and a change is told once.
         [Fact]
-        public void HandshakeRulesDecideJoinsAndRequests()
-        {
-            Assert.False(HandshakeRules.Validates(null, null));
-            Assert.Equal(JoinOutcome.Validated, HandshakeRules.Decide(true, true));
-            Assert.Equal(JoinOutcome.JoinsWithoutMod, HandshakeRules.Decide(true, false));
-            Assert.False(HandshakeRules.SendsConfig(JoinOutcome.JoinsWithoutMod));
-            Assert.False(HandshakeRules.AcceptsSetRequest(true, false));
-            Assert.True(HandshakeRules.AcceptsSetRequest(false, false));
-            Assert.Null(HandshakeRules.ClientMismatchLine(false, "K", "1.0.0", "1.0.0"));
-            Assert.EndsWith("Joining without the server's part of the mod.", HandshakeRules.ClientMismatchLine(true, "K", "2", "1"));
-        }
-
-        [Fact]
-        public void OverrideStoreSkipsBadLinesAndPollsOnceASecond()
+        public void OverrideStorePollsOnceASecondAndTellsOnce()
         {
             string dir = Path.Combine(TestGame.Dir, "store-" + Guid.NewGuid().ToString("N"));
-            var warnings = new List<string>();
-            var store = new OverrideStore("my.mod", dir, (k, v) => k == "A.N" && int.TryParse(v, out _) ? null : "bad", warnings.Add);
+            var store = new OverrideStore("my.mod", dir, (k, v) => null, _ => { });
             string file = Path.Combine(dir, "my.mod.worlds", "w.cfg");
             Directory.CreateDirectory(Path.GetDirectoryName(file));
-            File.WriteAllText(file, "# mine\nA.N = 5\nnonsense\n");
+            File.WriteAllText(file, "A.N = 5\n");
             store.Load("w");
-            Assert.True(store.TryGet("A.N", out string text) && text == "5" && store.Count == 1);
-            Assert.Single(warnings);
-            Assert.True(store.Set("A.N", "7", out string error));
-            Assert.Equal(new[] { "A.N = 7" }, File.ReadAllLines(file));
             Assert.False(store.Poll(0f));
             File.WriteAllText(file, "A.N = 9\n");
             File.SetLastWriteTimeUtc(file, DateTime.UtcNow.AddSeconds(5));
-            // Looked at once a second, and told once.
             Assert.False(store.Poll(0.5f));
-            Assert.True(store.Poll(1f) && store.TryGet("A.N", out text) && text == "9");
+            Assert.True(store.Poll(1f) && store.TryGet("A.N", out string text) && text == "9");
             Assert.False(store.Poll(2f));
         }
 
+        // Beyond the job's one group: several are named in one line, a group recorded twice is
+        // told once, and a notice waits for the next free slot.
         [Fact]
-        public void FailureNoticeLinesSlotsAndSessions()
+        public void FailureNoticeJoinsGroupsAndWaitsForItsSlot()
         {
             Assert.Equal("Dredge could not patch the game, so A, B and C are off",
                 FailureNoticeState.Line("PeldeBex Dredge", new[] { "A", "B", "C" }));
-            Assert.Equal("A PeldeBex mod could not patch the game, so A is off", FailureNoticeState.Line(null, new[] { "A" }));
             Assert.Equal((20f, 24f), (FailureNoticeState.Slot(5f, 20f, out float next), next));
             var state = new FailureNoticeState();
-            object first = new object(), second = new object();
-            Assert.False(state.Begin(first));
             state.Record("A");
             state.Record("A");
             Assert.Equal(new[] { "A" }, state.Failed);
-            Assert.True(state.Begin(first));
-            Assert.False(state.Begin(first));
-            Assert.True(state.Begin(second));
-        }
-
-        [Fact]
-        public void ModInfoScopesEveryNameToTheGuid()
-        {
-            var mod = new ModInfo("my.mod", "M", "1");
-            Assert.Equal(new[] { "my.mod.Version", "my.mod.Config", "my.mod.ConfigInfo", "my.mod.SetConfig", "my.mod.SetConfigResult", "my.mod.Handshake" },
-                mod.CoreNames());
-            Assert.Throws<ArgumentException>(() => new ModInfo("My.Mod", "M", "1"));
-            Assert.Throws<ArgumentException>(() => mod.RpcName(" "));
         }
     }
 }

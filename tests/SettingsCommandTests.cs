@@ -13,7 +13,7 @@ namespace Knattleikr.Tests
         {
             TestGame.Host("Meadows");
             string list = TestGame.Run("settings");
-            Assert.Contains("PeldeBex Knattleikr 1.0.0: active True, role host, world \"Meadows\"", list);
+            Assert.Contains("PeldeBex Knattleikr 1.0.0: active True, role host, world \"Meadows\", connected False, can change server True", list);
             foreach (string key in new[] { "Ball.Enabled", "Ball.KickAnyItem", "Ball.InPlaySeconds", "Ball.Power", "Goal.Radius", "Goal.PitchRange" })
                 Assert.Contains("  " + key + ": file ", list);
 
