@@ -59,6 +59,14 @@ namespace Knattleikr.Tests
             return host;
         }
 
+        // A changed copy of the plugin in a game's own folder, newer than the build, so that game loads it.
+        void PutPlugin(string name, byte[] dll)
+        {
+            string plugins = Path.Combine(_root, name, "BepInEx", "plugins");
+            Directory.CreateDirectory(plugins);
+            File.WriteAllBytes(Path.Combine(plugins, "Knattleikr.dll"), dll);
+        }
+
         Peer Join(string name, string config = null) => Start(name, $"--join 127.0.0.1:{_port} --name {name}", config);
 
         [Fact]
@@ -91,9 +99,7 @@ namespace Knattleikr.Tests
             byte[] dll = File.ReadAllBytes(typeof(Plugin).Assembly.Location);
             byte[] mine = Encoding.Unicode.GetBytes(Plugin.Version);
             for (int at; (at = dll.AsSpan().IndexOf(mine)) >= 0;) Encoding.Unicode.GetBytes(version).CopyTo(dll, at);
-            string plugins = Path.Combine(_root, "Other", "BepInEx", "plugins");
-            Directory.CreateDirectory(plugins);
-            File.WriteAllBytes(Path.Combine(plugins, "Knattleikr.dll"), dll);
+            PutPlugin("Other", dll);
 
             Peer other = Join("Other");
             other.Expect($"[Center] {Plugin.Title}: the server runs version {Plugin.Version}, you have {version}.");
@@ -125,9 +131,7 @@ namespace Knattleikr.Tests
             byte[] dll = File.ReadAllBytes(typeof(Plugin).Assembly.Location);
             int sign = dll.AsSpan().IndexOf("Sign, "u8);
             "Awoke"u8.CopyTo(dll.AsSpan(sign + dll.AsSpan(sign).IndexOf("Awake"u8)));
-            string plugins = Path.Combine(_root, "solo", "BepInEx", "plugins");
-            Directory.CreateDirectory(plugins);
-            File.WriteAllBytes(Path.Combine(plugins, "Knattleikr.dll"), dll);
+            PutPlugin("solo", dll);
 
             Peer solo = Start("solo", "--solo --world W");
             solo.Say("wait 6", "spawn TrophyDeer 0 1", "attack secondary", "wait 2");
