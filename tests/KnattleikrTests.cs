@@ -142,6 +142,10 @@ namespace Knattleikr.Tests
             string away = TestGame.Run("goto 0 0", "spawn TrophyBoar 0 1", "attack secondary", "goto 0 -70", "wait 2");
             Assert.DoesNotContain("GOAL!", away);
             Assert.Equal("[goal 2] Red", Goal(0).GetText());
+
+            // A kick from just outside the radius passes within it on its first stretch.
+            TestGame.Run("goto 0 2.4", "spawn TrophyNeck 0 3.4", "attack secondary", "wait 2");
+            Assert.Equal("[goal 3] Red", Goal(0).GetText());
         }
 
         [Fact]

@@ -151,6 +151,8 @@ namespace PeldeBex.Knattleikr
         private static void Adopt(ItemDrop drop)
         {
             Owned.Add(drop);
+            // Its path starts where play took it, so the first stretch can pass a goal too.
+            if (!LastAt.ContainsKey(drop)) LastAt[drop] = drop.transform.position;
             TakePhysics(drop);
         }
 
