@@ -32,7 +32,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job1KickSendsTheBallByKindWeightRunAndPower()
+        public void KickSendsTheBallByKindWeightRunAndPower()
         {
             TestGame.Host();
             Plugin.Cfg.InPlaySeconds.Entry.Value = 30;
@@ -75,7 +75,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job2RunningIntoABallInPlayNudgesItAndLeavesItUntilPlayEnds()
+        public void RunningIntoABallInPlayNudgesItAndLeavesItUntilPlayEnds()
         {
             TestGame.Host();
             Plugin.Cfg.InPlaySeconds.Entry.Value = 10;
@@ -99,7 +99,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job3BallInPlayHasBallPhysicsStaysAboveGroundAndGetsItsOwnBack()
+        public void BallInPlayHasBallPhysicsStaysAboveGroundAndGetsItsOwnBack()
         {
             TestGame.Host();
             Plugin.Cfg.InPlaySeconds.Entry.Value = 10;
@@ -125,7 +125,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job4LoneGoalScoresAnnouncesAndSoundsTheHorn()
+        public void LoneGoalScoresAnnouncesAndSoundsTheHorn()
         {
             TestGame.Host();
             Plugin.Cfg.KickAnyItem.Entry.Value = true;
@@ -149,7 +149,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job5BallSwitchedOffGivesPhysicsBackAndStopsKicks()
+        public void BallSwitchedOffGivesPhysicsBackAndStopsKicks()
         {
             TestGame.Host();
             TestGame.Run("spawn TrophyDeer 0 1", "attack secondary", "wait 2");

@@ -70,7 +70,7 @@ namespace Knattleikr.Tests
         Peer Join(string name, string config = null) => Start(name, $"--join 127.0.0.1:{_port} --name {name}", config);
 
         [Fact]
-        public void Job1JoinTakesTheServersValuesAndLeavingGivesItsOwnBack()
+        public void JoinTakesTheServersValuesAndLeavingGivesItsOwnBack()
         {
             Peer server = Host("[Ball]\nPower = 1.5\n");
             Peer a = Join("A", "[Ball]\nPower = 0.7\n");
@@ -86,7 +86,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job1AnotherVersionOrTheModOffIsRefusedWithTheReason()
+        public void AnotherVersionOrTheModOffIsRefusedWithTheReason()
         {
             Peer server = Host("[Ball]\nPower = 1.5\n");
             Peer off = Join("Off", "[General]\nEnabled = false\n");
@@ -110,7 +110,7 @@ namespace Knattleikr.Tests
             other.Expect("in force 1, source Local");
         }
 
-        // Issue 3, job 5: with the master switch off the mod patches nothing, so a kick is only a swing.
+        // With the master switch off the mod patches nothing, so a kick is only a swing.
         [Fact]
         public void ModOffAppliesNoPatchAndKicksNothing()
         {
@@ -141,7 +141,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job2ClientRequestsAreAnsweredByTheServerAndReachEveryClient()
+        public void ClientRequestsAreAnsweredByTheServerAndReachEveryClient()
         {
             Peer server = Host(null, "--admins A");
             Peer a = Join("A"), b = Join("B");
@@ -170,7 +170,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job3ConfigEditedOnADedicatedServerReachesTheClients()
+        public void ConfigEditedOnADedicatedServerReachesTheClients()
         {
             Peer server = Host(null, "--dedicated");
             Peer a = Join("A");
@@ -181,7 +181,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job4KickOnABallAnotherPeerOwnsIsAppliedByTheOwner()
+        public void KickOnABallAnotherPeerOwnsIsAppliedByTheOwner()
         {
             Peer server = Host();
             Peer a = Join("A");
@@ -198,7 +198,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job5BallInPlayIsNotAutoPickedUpOnAnotherClient()
+        public void BallInPlayIsNotAutoPickedUpOnAnotherClient()
         {
             Peer server = Host();
             Peer a = Join("A");
@@ -215,7 +215,7 @@ namespace Knattleikr.Tests
         }
 
         [Fact]
-        public void Job6GoalAcrossMachinesIsAddedByTheSignsOwnerAndSeenInRange()
+        public void GoalAcrossMachinesIsAddedByTheSignsOwnerAndSeenInRange()
         {
             Peer server = Host();
             Peer a = Join("A"), b = Join("B");
