@@ -50,7 +50,7 @@ namespace PeldeBex.Core
         /// Ordinal lookup by "Section.Key", so keys differing only in case are different settings.
         /// </summary>
         private readonly Dictionary<string, ISyncedEntry> _byKey = new Dictionary<string, ISyncedEntry>(StringComparer.Ordinal);
-        private readonly BepInEx.Configuration.ConfigFile _file;
+        private readonly ConfigFile _file;
         // Per-client budget for request packages: the host must never flush a write for every packet a
         // modified client chooses. Eight, refilling at two a second, is far above what a human pressing
         // Set any number of times reaches, and below what a flood can do.
@@ -110,7 +110,7 @@ namespace PeldeBex.Core
         private float _reloadAt;        // 0 = no pending file reload
         private bool _watchTried;       // the watcher is only attached on a machine that may write the file
 
-        public SyncedConfig(ModInfo mod, BepInEx.Configuration.ConfigFile file)
+        public SyncedConfig(ModInfo mod, ConfigFile file)
         {
             Mod = mod;
             _file = file;
@@ -129,10 +129,10 @@ namespace PeldeBex.Core
                     return e.Validate(value, out string _);
                 },
                 // Keep startup and reload diagnostics inside the mod's own log.
-                (message) => PeldeBex.Core.Log.Warning(message));
+                (message) => Log.Warning(message));
             // A failed registration is logged only. Syncing and requests keep working without it.
             try { ConfigApiHost.Register(this); }
-            catch (Exception e) { PeldeBex.Core.Log.Warning("Could not publish the settings contract: " + e.Message); }
+            catch (Exception e) { Log.Warning("Could not publish the settings contract: " + e.Message); }
         }
 
         /// <summary>
@@ -318,15 +318,12 @@ namespace PeldeBex.Core
         /// </summary>
         public void Read(ZPackage pkg)
         {
-            Dictionary<string, ISyncedEntry> byKey = new Dictionary<string, ISyncedEntry>();
-            foreach (ISyncedEntry entry in _entries) { byKey[entry.Key] = entry; }
-
             int count = pkg.ReadInt();
             for (int i = 0; i < count; i++)
             {
                 string key = pkg.ReadString();
                 string value = pkg.ReadString();
-                if (byKey.TryGetValue(key, out ISyncedEntry entry))
+                if (_byKey.TryGetValue(key, out ISyncedEntry entry))
                 {
                     // A value that fails to parse leaves that entry as it was, and the remaining
                     // entries are still applied.
@@ -395,13 +392,13 @@ namespace PeldeBex.Core
         {
             // Values go before details. A client may briefly hold new values with the old details
             // until the second package lands.
-            rpc.Invoke(Mod.RpcName("Config"), new object[] { Write() });
+            rpc.Invoke(Mod.RpcName(ModInfo.ConfigRpc), new object[] { Write() });
             bool isAdmin = false;
             // Decided per receiver, so each peer gets its own info package; any failure sends
             // false.
             try { isAdmin = ZNet.instance != null && ZNet.instance.IsAdmin(rpc.GetSocket().GetHostName()); }
             catch (Exception) { }
-            rpc.Invoke(Mod.RpcName("ConfigInfo"), new object[] { WriteInfo(isAdmin) });
+            rpc.Invoke(Mod.RpcName(ModInfo.ConfigInfoRpc), new object[] { WriteInfo(isAdmin) });
         }
 
         /// <summary>Called when a world loads: read THIS world's overrides, then push.</summary>
@@ -414,11 +411,11 @@ namespace PeldeBex.Core
                 _store.Load(worldName);
                 ApplyOverridesFromStore();
                 _valuesDirty = true;
-                PeldeBex.Core.Log.Debug($"World '{worldName}' started with {_store.Count} override(s) for {Mod.Name}.");
+                Log.Debug($"World '{worldName}' started with {_store.Count} override(s) for {Mod.Name}.");
             }
             catch (Exception e)
             {
-                PeldeBex.Core.Log.Warning($"Could not load the world settings for '{worldName}'; the server config stays in force. {e.Message}");
+                Log.Warning($"Could not load the world settings for '{worldName}'; the server config stays in force. {e.Message}");
                 // A failed load must not leave part of the previous or new world's overrides
                 // active.
                 ClearOverrides();
@@ -441,7 +438,7 @@ namespace PeldeBex.Core
                 // just removed.
                 if (hadWorld) { _valuesDirty = true; }
             }
-            catch (Exception e) { PeldeBex.Core.Log.Warning($"Could not clear the world settings: {e.Message}"); }
+            catch (Exception e) { Log.Warning($"Could not clear the world settings: {e.Message}"); }
         }
 
         private void ClearOverrides()
@@ -474,7 +471,7 @@ namespace PeldeBex.Core
                 }
                 catch (Exception e)
                 {
-                    PeldeBex.Core.Log.Warning($"Ignoring the world setting for {entry.Key}: {e.Message}");
+                    Log.Warning($"Ignoring the world setting for {entry.Key}: {e.Message}");
                     // The failing entry ends with no override rather than a half-applied one.
                     try { entry.SetOverride(null); } catch (Exception) { }
                 }
@@ -563,7 +560,7 @@ namespace PeldeBex.Core
                 request.Write(SetScopeText.Name(scope));
                 // Recorded before sending, so an answer can always find its request.
                 _pending[id] = new Pending { Key = key, Scope = SetScopeText.Name(scope), Value = valueText ?? "", SentAt = _now };
-                rpc.Invoke(Mod.RpcName("SetConfig"), new object[] { request });
+                rpc.Invoke(Mod.RpcName(ModInfo.SetConfigRpc), new object[] { request });
                 return true;
             }
             catch (Exception e)
@@ -636,7 +633,7 @@ namespace PeldeBex.Core
             pkg.Write(decision.Accepted);
             pkg.Write(decision.Reason);
             pkg.Write(isAdmin);
-            rpc.Invoke(Mod.RpcName("SetConfigResult"), new object[] { pkg });
+            rpc.Invoke(Mod.RpcName(ModInfo.SetConfigResultRpc), new object[] { pkg });
         }
 
         /// <summary>A client receives the authoritative answer (accepted, or refused with the reason).</summary>
@@ -822,14 +819,14 @@ namespace PeldeBex.Core
                 {
                     ApplyOverridesFromStore();
                     _valuesDirty = true;
-                    PeldeBex.Core.Log.Info($"World settings for {Mod.Name} were edited on disk and applied.");
+                    Log.Info($"World settings for {Mod.Name} were edited on disk and applied.");
                 }
                 // The timeout check runs only while something is waiting.
                 if (_pending.Count > 0) { ExpirePending(now); }
             }
             catch (Exception e)
             {
-                PeldeBex.Core.Log.Warning($"World settings check failed: {e.Message}");
+                Log.Warning($"World settings check failed: {e.Message}");
             }
             if (_fileDirty)
             {
