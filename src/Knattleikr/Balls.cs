@@ -11,8 +11,8 @@ namespace PeldeBex.Knattleikr
         public const float KickNudgeHoldSeconds = 1f;
         // Hashed once for every ZDO read and write of the in-play time and kicker; kicking needs
         // them whether or not the group that resets the session could be patched.
-        private static readonly int _inPlayHash = Plugin.Mod.ZdoKey("InPlayUntil").GetStableHashCode();
-        private static readonly int _kickerHash = Plugin.Mod.ZdoKey("LastKicker").GetStableHashCode();
+        private static readonly int _inPlayHash = Plugin.Mod.ZdoKey(Names.InPlayKey).GetStableHashCode();
+        private static readonly int _kickerHash = Plugin.Mod.ZdoKey(Names.LastKickerKey).GetStableHashCode();
         private static float _nextTick, _nextFault;
         private static PhysicsMaterial _ballMaterial;
         public const float BallDamping = 0.1f;
@@ -28,12 +28,12 @@ namespace PeldeBex.Knattleikr
         // Balls whose auto-pickup is switched off around the player's pickup pass, restored afterwards.
         private static readonly List<ItemDrop> HeldOff = new List<ItemDrop>(8);
         private static readonly HashSet<ItemDrop> Owned = new HashSet<ItemDrop>();
-        private static readonly List<ItemDrop> Drop = new List<ItemDrop>(8);
+        private static readonly List<ItemDrop> Leaving = new List<ItemDrop>(8);
         private static readonly Dictionary<ItemDrop, Vector3> LastAt = new Dictionary<ItemDrop, Vector3>();
         private static readonly Dictionary<int, float> NudgedAt = new Dictionary<int, float>();
         private static readonly Dictionary<int, float> KickSentAt = new Dictionary<int, float>();
         private static readonly Dictionary<ItemDrop, Held> BallPhysics = new Dictionary<ItemDrop, Held>();
-        private static readonly List<ItemDrop> Dead = new List<ItemDrop>(4);
+        private static readonly List<ItemDrop> GiveBack = new List<ItemDrop>(4);
 
         // What a ball's body and colliders had before play took them over.
         private sealed class Held
@@ -136,12 +136,12 @@ namespace PeldeBex.Knattleikr
 
         public static void ReleaseAll()
         {
-            Dead.Clear();
+            GiveBack.Clear();
             // GivePhysicsBack removes entries from BallPhysics, so the keys are copied out first;
             // removing them while enumerating the dictionary would throw.
-            foreach (KeyValuePair<ItemDrop, Held> entry in BallPhysics) Dead.Add(entry.Key);
-            for (int i = 0; i < Dead.Count; i++) GivePhysicsBack(Dead[i]);
-            Dead.Clear();
+            foreach (KeyValuePair<ItemDrop, Held> entry in BallPhysics) GiveBack.Add(entry.Key);
+            for (int i = 0; i < GiveBack.Count; i++) GivePhysicsBack(GiveBack[i]);
+            GiveBack.Clear();
 
             BallPhysics.Clear();
             Owned.Clear();
@@ -219,7 +219,7 @@ namespace PeldeBex.Knattleikr
         // A ball inside a ward can only be touched by the ward's owner or its permitted players.
         public static bool WardAllows(Vector3 point, long playerID)
         {
-            bool hasDeed = false;
+            bool warded = false;
             foreach (PrivateArea area in PrivateArea.m_allAreas)
             {
                 if (area == null || !area.IsEnabled() || !area.IsInside(point, 0f)) continue;
@@ -228,9 +228,9 @@ namespace PeldeBex.Knattleikr
                 // allowed.
                 if ((area.m_piece != null && area.m_piece.GetCreator() == playerID)
                     || area.IsPermitted(playerID)) return true;
-                hasDeed = true;
+                warded = true;
             }
-            return !hasDeed;
+            return !warded;
         }
 
         // The player's run going into the attack, so a swing can carry it into the ball.
@@ -312,8 +312,8 @@ namespace PeldeBex.Knattleikr
 
             // Weight goes with the weapon.
             float weight = 0f;
-            if (kind == KickKind.Weapon && player.GetCurrentWeapon() is ItemDrop.ItemData rode && rode.m_shared != null)
-                weight = rode.m_shared.m_weight;
+            if (kind == KickKind.Weapon && player.GetCurrentWeapon() is ItemDrop.ItemData weapon && weapon.m_shared != null)
+                weight = weapon.m_shared.m_weight;
             Push push = KickMath.For(kind, direction.x, direction.z, Plugin.Cfg.PowerValue, carry, weight);
             if (push.Length <= 0f) return false;
 
@@ -458,15 +458,15 @@ namespace PeldeBex.Knattleikr
                 }
 
                 long ticks = NowTicks();
-                Drop.Clear();
+                Leaving.Clear();
                 // Owned cannot be changed during this loop, so balls leaving play are gathered in
-                // Drop and removed after it.
+                // Leaving and removed after it.
                 foreach (ItemDrop drop in Owned)
                 {
                     if (drop == null || drop.m_nview == null || !drop.m_nview.IsValid() || !drop.m_nview.IsOwner()
                         || !PlayClock.InPlay(InPlayUntil(drop), ticks) || !IsLoose(drop))
                     {
-                        Drop.Add(drop);
+                        Leaving.Add(drop);
                         continue;
                     }
 
@@ -480,28 +480,28 @@ namespace PeldeBex.Knattleikr
                         LastAt[drop] = drop.transform.position;
                 }
 
-                for (int i = 0; i < Drop.Count; i++)
+                for (int i = 0; i < Leaving.Count; i++)
                 {
-                    Owned.Remove(Drop[i]);
-                    GivePhysicsBack(Drop[i]);
-                    if (Drop[i] != null) LastAt.Remove(Drop[i]);
+                    Owned.Remove(Leaving[i]);
+                    GivePhysicsBack(Leaving[i]);
+                    if (Leaving[i] != null) LastAt.Remove(Leaving[i]);
                 }
 
                 // Balls can keep ball physics after leaving Owned; any such ball gets its original
                 // settings back here.
                 if (BallPhysics.Count > Owned.Count)
                 {
-                    Dead.Clear();
+                    GiveBack.Clear();
                     foreach (KeyValuePair<ItemDrop, Held> entry in BallPhysics)
-                        if (!Owned.Contains(entry.Key)) Dead.Add(entry.Key);
-                    for (int i = 0; i < Dead.Count; i++) GivePhysicsBack(Dead[i]);
-                    Dead.Clear();
+                        if (!Owned.Contains(entry.Key)) GiveBack.Add(entry.Key);
+                    for (int i = 0; i < GiveBack.Count; i++) GivePhysicsBack(GiveBack[i]);
+                    GiveBack.Clear();
                 }
 
                 // Entries for balls that are gone pile up here, so the map is emptied once it
                 // exceeds Owned by 16; each ball then starts a fresh segment.
                 if (LastAt.Count > Owned.Count + 16) LastAt.Clear();
-                Drop.Clear();
+                Leaving.Clear();
             }
             catch (Exception ex)
             {
