@@ -160,13 +160,13 @@ namespace PeldeBex.Knattleikr
             {
                 Vector3 goalPoint = goals[i].Sign.transform.position;
                 // Only the spent goal is blocked. Every other goal can still take this ball.
-                bool rests = isSpent && goals[i].Sign.m_nview.GetZDO().m_uid == spent;
+                bool spentHere = isSpent && goals[i].Sign.m_nview.GetZDO().m_uid == spent;
                 float heightThere;
                 float distance = PathDistance(before, point, goalPoint, out heightThere);
 
                 // The closest stretch of the path must also be near the
                 // sign's height.
-                if (!Pitch.Scores(FlatDistance(before, goalPoint), distance, radius, rests)) continue;
+                if (!Pitch.Scores(FlatDistance(before, goalPoint), distance, radius, spentHere)) continue;
                 // With radius 2.5, the path must pass within 4.5 m of the sign's height.
                 if (Mathf.Abs(heightThere - goalPoint.y) > radius + 2f) continue;
 
@@ -282,9 +282,9 @@ namespace PeldeBex.Knattleikr
 
             // The item name is localized when Localization exists; otherwise the raw name is used.
             // A null name becomes empty and leaves off the "with a" part.
-            string weapon = Localization.instance == null ? (itemName ?? "") : Localization.instance.Localize(itemName ?? "");
+            string item = Localization.instance == null ? (itemName ?? "") : Localization.instance.Localize(itemName ?? "");
             string message = "GOAL! " + scorer + " scores for " + side
-                + (string.IsNullOrEmpty(weapon) ? "" : " with a " + weapon);
+                + (string.IsNullOrEmpty(item) ? "" : " with a " + item);
             // Recorded before the HUD check, so it is set even when no message can be shown.
             LastAnnouncement = message;
 

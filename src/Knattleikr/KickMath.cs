@@ -85,7 +85,7 @@ namespace PeldeBex.Knattleikr
         public const float HeavyWeapon = 4f;
         public const float MaxCarry = 9f;
 
-        public static Push For(KickKind kind, float dirX, float dirZ, float power = 1f, float carry = 0, float weaponWeight = 0)
+        public static Push For(KickKind kind, float dirX, float dirZ, float power = DefaultPower, float carry = 0, float weaponWeight = 0)
         {
             float len = (float)Math.Sqrt(dirX * dirX + dirZ * dirZ);
             // A zero or NaN direction gives no push at all, whatever the power or carry.

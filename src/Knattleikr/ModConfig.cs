@@ -34,7 +34,7 @@ namespace PeldeBex.Knattleikr
                 "Any dropped item can be kicked, not only trophies. Goals still count trophies only.");
             InPlaySeconds = synced.Bind("Ball", "InPlaySeconds", 60,
                 "How long a kicked ball stays in play, in seconds, renewed by each touch. While in play, auto-pickup skips it for every player; picking it up with the Use key always works. Clamped to 10-600.",
-                new AcceptableValueRange<int>(10, 600));
+                new AcceptableValueRange<int>(PlayClock.MinSeconds, PlayClock.MaxSeconds));
             // The bind range comes from the same constants as the read-time clamps, so the two
             // cannot disagree.
             Power = synced.Bind("Ball", "Power", KickMath.DefaultPower,
